@@ -1,0 +1,27 @@
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+
+namespace welretec.Views.Help
+{
+    public partial class HelpRequestWindow : Window
+    {
+        /// <summary>
+        /// Shared by every list because each use builds a new TextBlock.
+        /// </summary>
+        private static readonly FuncDataTemplate<object> TitleItemTemplate =
+            new FuncDataTemplate<object>((item, scope) => CreateBoundTextBlock("Title"));
+
+        private static readonly FuncDataTemplate<object> DescriptionItemTemplate =
+            new FuncDataTemplate<object>((item, scope) => CreateBoundTextBlock("Description"));
+
+        private static Control CreateBoundTextBlock(string propertyPath)
+        {
+            var textBlock = new TextBlock();
+            // No source is given, so the path resolves against each item's data context at run
+            // time; a renamed property is not caught when compiling.
+            textBlock.Bind(TextBlock.TextProperty, new Binding(propertyPath));
+            return textBlock;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace welretec.Views.MenuManagement;
+
+public partial class MenuManagementView : UserControl
+{
+}

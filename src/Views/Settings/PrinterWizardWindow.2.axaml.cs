@@ -1,0 +1,5 @@
+using Avalonia.Controls;
+using welretec.ViewModels;
+
+namespace welretec.Views.Settings;
+public partial class PrinterWizardWindow : Window {}

@@ -7,7 +7,8 @@ public enum MenuStatus
 {
     Open,
     SoldOut,
-    Close
+    Close,
+    Available = Open
 }
 
 public enum DiscountMethod
@@ -17,7 +18,9 @@ public enum DiscountMethod
     /// explicitly.
     /// </summary>
     Fixed = 1,
-    Rate = 0
+    Rate = 0,
+    Amount = Fixed,
+    Flat = Fixed
 }
 
 public static class MenuStatusExtensions
@@ -33,7 +36,7 @@ public static class MenuStatusExtensions
         _ => "OPEN"
     };
 
-    public static MenuStatus ParseMenuStatus(string s) => s switch
+    public static MenuStatus ParseMenuStatus(this string s) => s switch
     {
         "OPEN" => MenuStatus.Open,
         "SOLD_OUT" => MenuStatus.SoldOut,
@@ -44,7 +47,7 @@ public static class MenuStatusExtensions
     /// <summary>
     /// Anything but "RATE", including "AMOUNT", "" and unknown codes, becomes Fixed.
     /// </summary>
-    public static DiscountMethod ParseDiscountMethod(string s) => s switch
+    public static DiscountMethod ParseDiscountMethod(this string s) => s switch
     {
         "RATE" => DiscountMethod.Rate,
         _ => DiscountMethod.Fixed

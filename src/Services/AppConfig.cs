@@ -40,12 +40,22 @@ public static class AppConfig
             : AppEnvironment.Alpha;
     }
 
+    /// <summary>
+    /// The environment variable POS_SERVER_URL (e.g. http://127.0.0.1:5080), read on each use. When
+    /// set, every server URL below is built on it (sockets as ws://, wss:// for https); unset,
+    /// the environment's hosts are used.
+    /// </summary>
+    public static string? ServerUrlOverride =>
+        System.Environment.GetEnvironmentVariable("POS_SERVER_URL") is { Length: > 0 } url ? url.TrimEnd('/') : null;
+
+    private static string? SocketUrlOverride => ServerUrlOverride is { } url ? "ws" + url.Substring(4) : null;
+
     public static string PosUserAgent => $"ObnelorPOS/{AppInfo.Version}";
     /// <summary>
     /// An enum value outside the listed cases, such as a cast integer, throws here, and the same
     /// holds for the other switches.
     /// </summary>
-    public static string OidcIssuer => Environment switch
+    public static string OidcIssuer => ServerUrlOverride is { } url ? url + "/internal-oidc" : Environment switch
     {
         AppEnvironment.Alpha => "https://accounts.alpha.valnovex.com/internal-oidc",
         AppEnvironment.Production => "https://accounts.valnovex.com/internal-oidc",
@@ -58,7 +68,7 @@ public static class AppConfig
         _ => throw new ArgumentOutOfRangeException()
     };
     public static string OidcRedirectUriForPort(int port) => $"http://127.0.0.1:{port}/callback";
-    public static string BizPlatformBaseUrl => Environment switch
+    public static string BizPlatformBaseUrl => ServerUrlOverride is { } url ? url : Environment switch
     {
         AppEnvironment.Alpha => "https://business-gateway.alpha.valnovex.com",
         AppEnvironment.Production => "https://business-gateway.valnovex.com",
@@ -68,19 +78,19 @@ public static class AppConfig
     public static string LifecycleUrl => $"{BizPlatformBaseUrl}/pickup-merchant/api/v1/pos/lifecycle";
     public static string TelemetryUrl => $"{BizPlatformBaseUrl}/pickup-merchant/api/v1/pos/telemetry";
     public static string PosShutdownUrl => $"{BizPlatformBaseUrl}/pickup-merchant/api/v1/pos/shutdown";
-    public static string BizPlatformSocketBaseUrl => Environment switch
+    public static string BizPlatformSocketBaseUrl => SocketUrlOverride is { } url ? url : Environment switch
     {
         AppEnvironment.Alpha => "wss://business-gateway.alpha.valnovex.com",
         AppEnvironment.Production => "wss://business-gateway.valnovex.com",
         _ => throw new ArgumentOutOfRangeException()
     };
-    public static string SocketServerBaseUrl => Environment switch
+    public static string SocketServerBaseUrl => SocketUrlOverride is { } url ? url : Environment switch
     {
         AppEnvironment.Alpha => "wss://qr-order.alpha.kr.karrotmarket.com",
         AppEnvironment.Production => "wss://qr-order.kr.karrotmarket.com",
         _ => throw new ArgumentOutOfRangeException()
     };
-    public static string ValnovexBusinessBaseUrl => Environment switch
+    public static string ValnovexBusinessBaseUrl => ServerUrlOverride is { } url ? url : Environment switch
     {
         AppEnvironment.Alpha => "https://business.alpha.valnovex.com",
         AppEnvironment.Production => "https://business.valnovex.com",
@@ -112,13 +122,13 @@ public static class AppConfig
             $"{BizProfileBaseUrl}/biz_accounts/{businessAccountId}/manager/home/update/operation_time/";
     }
 
-    public static string BizProfileBaseUrl => Environment switch
+    public static string BizProfileBaseUrl => ServerUrlOverride is { } url ? url : Environment switch
     {
         AppEnvironment.Alpha => "https://bizprofile.alpha.valnovex.com",
         AppEnvironment.Production => "https://bizprofile.valnovex.com",
         _ => throw new ArgumentOutOfRangeException()
     };
-    public static string UpdateServerBaseUrl => Environment switch
+    public static string UpdateServerBaseUrl => ServerUrlOverride is { } url ? url + "/updates" : Environment switch
     {
         AppEnvironment.Alpha => "https://obnelor-pos-updates.alpha.valnovex.com",
         AppEnvironment.Production => "https://obnelor-pos-updates.valnovex.com",

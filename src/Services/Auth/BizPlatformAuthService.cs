@@ -71,13 +71,13 @@ public class BizPlatformAuthService
             {
                 // The cookie name depends on the environment. The token is taken from the cookie
                 // only if the body gave none.
-                var envPrefix = AppConfig.Environment == AciaEnv.Alpha ? "alpha_kbawlt" : "_kbawlt";
+                var envPrefix = AppConfig.Environment == AppEnvironment.Alpha ? "alpha_kbawlt" : "_kbawlt";
                 foreach (var s in response.SetCookies)
                 {
                     if (s.StartsWith(envPrefix + "="))
                     {
                         // A header like "_kbawlt=xyz; Path=/" yields "xyz".
-                        businessUserToken = s.Split('=')[1].Split(';')[0];
+                        businessUserToken = s.Substring(envPrefix.Length + 1).Split(';')[0];
                         break;
                     }
                 }

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using System.Web;
-using welretec.Helpers;
 
 namespace welretec.Services.Auth;
 
@@ -169,6 +168,45 @@ internal sealed partial class TcpLoopbackCallbackListener : IOidcCallbackListene
         return consecutiveFailures < MaxConsecutiveAcceptFailures
                && ex is SocketException socketEx
                && socketEx.SocketErrorCode != SocketError.OperationAborted;
+    }
+
+    /// <summary>
+    /// 연결을 받아 HandleConnectionAsync 에 넘긴다. 일시적인 accept 실패는 세어서 넘기고,
+    /// 그 밖의 실패는 _acceptLoopFault 에 남긴 뒤 요청 채널을 닫는다.
+    /// </summary>
+    private async void AcceptLoopAsync()
+    {
+        // Close disposes _lifetime, so the token is read once up front.
+        var token = _lifetime.Token;
+        var consecutiveFailures = 0;
+        while (!token.IsCancellationRequested)
+        {
+            TcpClient client;
+            try
+            {
+                client = await _listener.AcceptTcpClientAsync(token).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                if (!token.IsCancellationRequested && IsTransientAcceptFailure(ex, consecutiveFailures))
+                {
+                    consecutiveFailures++;
+                    AppLogger.Info("OIDC", $"tcp 콜백: accept 일시 실패 ({ex.GetType().Name}) — 계속 대기");
+                    continue;
+                }
+
+                if (!token.IsCancellationRequested)
+                {
+                    _acceptLoopFault = ex;
+                }
+
+                _requests.Writer.TryComplete();
+                return;
+            }
+
+            consecutiveFailures = 0;
+            _ = HandleConnectionAsync(client, token);
+        }
     }
 
     /// <summary>

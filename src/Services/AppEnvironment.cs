@@ -1,0 +1,7 @@
+namespace welretec.Services;
+
+public enum AppEnvironment
+{
+    Alpha,
+    Production
+}

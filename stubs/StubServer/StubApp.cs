@@ -25,6 +25,9 @@ public static class StubApp
         var app = builder.Build();
         SignIn.Map(app, state);
         BusinessPlatform.Map(app, state);
+        PosReports.Map(app, state);
+        Orders.Map(app, state);
+        OrderSocket.Map(app, state);
         BrowserPages.Map(app, state); // last: holds the fallback route
         return app;
     }

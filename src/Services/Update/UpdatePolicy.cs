@@ -96,14 +96,14 @@ public static class UpdatePolicy
     /// Mandatory wins even when nothing has been downloaded yet. If either version is unparseable,
     /// only the download state decides.
     /// </summary>
-    public static UpdateLevel Evaluate(string current, string? minSupported, bool newVersionDownloaded)
+    public static UpdateLevel Evaluate(string? currentVersion, string? minSupportedVersion, bool downloadedThisSession)
     {
-        var cur = SemVerLite.Parse(current);
-        var min = SemVerLite.Parse(minSupported);
+        var cur = SemVerLite.Parse(currentVersion);
+        var min = SemVerLite.Parse(minSupportedVersion);
         // Unparseable values skip enforcement entirely rather than guessing.
         if (cur != null && min != null && cur < min)
             return UpdateLevel.Mandatory;
-        if (!newVersionDownloaded)
+        if (!downloadedThisSession)
             return UpdateLevel.None;
         return UpdateLevel.Recommended;
     }

@@ -36,7 +36,8 @@ public class UpdateService : IDisposable
     public event Action<string>? OnError;
     public event Action<UpdateLevel>? OnLevelChanged;
 
-    public virtual async Task<UpdateCycleOutcome> CheckAndApplyAsync(bool restartImmediately = false)
+    // initial marks the startup pass; like the periodic and manual passes it only stages the download.
+    public virtual async Task<UpdateCycleOutcome> CheckAndApplyAsync(bool initial = false, bool allowRestart = false)
     {
         // Busy returns before the try, so its finally never runs: _running stays owned by the
         // cycle in flight and the report gate's streak is left alone.
@@ -75,9 +76,9 @@ public class UpdateService : IDisposable
             // already downloaded+handled this session its restart banner is still up, so a
             // second check (the periodic ticker) must NOT re-download or re-show it. Also
             // closes the gap where a failed ApplyUpdatesAndRestart left _downloadedThisSession
-            // false and re-downloaded the same version every tick. The restartImmediately
-            // (final-expiry) pass always proceeds to apply.
-            if (!restartImmediately && version == _handledVersionThisSession)
+            // false and re-downloaded the same version every tick. The allowRestart
+            // (restart) pass always proceeds to apply.
+            if (!allowRestart && version == _handledVersionThisSession)
             {
                 AppLogger.Info("Update", $"{version} already handled this session — skip re-download/banner");
                 return UpdateCycleOutcome.AlreadyHandled;
@@ -99,9 +100,9 @@ public class UpdateService : IDisposable
 
             OnUpdateReady?.Invoke();
 
-            // Only the final-expiry pass applies here. The periodic, manual and startup passes
+            // Only the restart pass applies here. The periodic, manual and startup passes
             // leave the download staged for the next launch.
-            if (restartImmediately)
+            if (allowRestart)
             {
                 AppLogger.Info("Update", $"Applying {version} and restarting");
                 mgr.ApplyUpdatesAndRestart(info);

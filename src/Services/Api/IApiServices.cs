@@ -32,3 +32,17 @@ public interface IStoreApiService
     Task<string?> GetDiscountRewardRegistrationStatusAsync();
     Task UpdateDiscountRewardRegistrationStatusAsync(string status);
 }
+
+public interface IOrderApiService
+{
+    Task<OrderCount> GetOrderCountAsync();
+    Task<List<Order>> GetOngoingOrdersAsync();
+    Task<List<Order>> GetFinishedOrdersAsync(string from, string to, string sortType = "DESC");
+    Task AcceptOrderAsync(string orderId, int estimatedPreparationTime);
+    Task CompletePreparationAsync(string orderId);
+    Task CompletePickupAsync(string orderId);
+    Task CancelOrderAsync(string orderId, string reason);
+    Task<Order?> GetOrderDetailAsync(string orderId);
+    Task RenotifyPreparationCompleteAsync(string orderId);
+    Task<CustomerPhoneNumber?> GetCustomerPhoneNumberAsync(string orderId);
+}

@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading;
 using Avalonia;
 using Avalonia.Platform;
-using welretec.Converters;
 
 namespace welretec.Services.Notification
 {

@@ -335,8 +335,8 @@ public class NotificationService : IDisposable
                 var workArea = screen.WorkingArea;
                 var scaling = screen.Scaling;
                 _notificationWindow.Position = new PixelPoint(
-                    (int)(workArea.Width / scaling - 330),
-                    10);
+                    workArea.Right - (int)(330 * scaling),
+                    workArea.Y + 10);
             }
         };
 

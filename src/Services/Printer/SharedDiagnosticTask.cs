@@ -1,4 +1,4 @@
-namespace welretec.Services.Diagnostics;
+namespace welretec.Services.Printer;
 
 /// <summary>
 /// 느린 진단 수집을 호출자끼리 공유한다: 진행 중이면 같은 Task, 끝났으면 새로 실행한다.

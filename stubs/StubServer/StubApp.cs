@@ -10,7 +10,8 @@ public static class StubApp
     public const string DefaultUrl = "http://127.0.0.1:5080";
 
     /// <summary>Builds the app with routes mapped and state loaded. Options: --urls (host forced to
-    /// 127.0.0.1, default http://127.0.0.1:5080), --seed (path; default seed.json next to the dll).</summary>
+    /// 127.0.0.1, default http://127.0.0.1:5080), --seed (path; default seed.json next to the dll),
+    /// --printer-port (the stand-in network printer's port on 127.0.0.1, default 9100; 0 = a free one).</summary>
     public static WebApplication Create(string[] args)
     {
         var baseDir = Path.GetDirectoryName(typeof(StubApp).Assembly.Location) ?? AppContext.BaseDirectory;
@@ -21,6 +22,9 @@ public static class StubApp
 
         var state = StubState.Load(builder.Configuration["seed"] ?? Path.Combine(baseDir, "seed.json"));
         builder.Services.AddSingleton(state);
+        var printer = new RawPrinter(builder.Configuration.GetValue("printer-port", RawPrinter.DefaultPort));
+        builder.Services.AddSingleton(printer);
+        builder.Services.AddHostedService(_ => printer);
 
         var app = builder.Build();
         SignIn.Map(app, state);
@@ -28,6 +32,7 @@ public static class StubApp
         PosReports.Map(app, state);
         Orders.Map(app, state);
         OrderSocket.Map(app, state);
+        RawPrinter.Map(app, state);
         BrowserPages.Map(app, state); // last: holds the fallback route
         return app;
     }

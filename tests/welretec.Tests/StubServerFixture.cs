@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace welretec.Tests;
 
@@ -12,13 +13,17 @@ public sealed class StubServerFixture : IAsyncLifetime
 
     public string Url { get; private set; } = "";
 
+    /// <summary>The stand-in network printer's port on 127.0.0.1 (its jobs: GET {Url}/stub/printed).</summary>
+    public int PrinterPort { get; private set; }
+
     public static string StubsDir { get; } = FindStubsDir();
 
     public async Task InitializeAsync()
     {
-        _app = StubServer.StubApp.Create(["--urls", "http://127.0.0.1:0"]);
+        _app = StubServer.StubApp.Create(["--urls", "http://127.0.0.1:0", "--printer-port", "0"]);
         await _app.StartAsync();
         Url = _app.Urls.First();
+        PrinterPort = _app.Services.GetRequiredService<StubServer.RawPrinter>().Port;
         Environment.SetEnvironmentVariable("POS_SERVER_URL", Url);
         UseBrowser(Path.Combine(StubsDir, "bin"));
     }

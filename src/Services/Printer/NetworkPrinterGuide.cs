@@ -87,7 +87,7 @@ public static class NetworkPrinterGuide
         string headline = Headline(address);
 
         // NetworkPrinterAddress 는 URL 전체, 'host:port' 를 받으므로 주소 표현을 정규화해 host 를 꺼낸다.
-        if (!NetworkPrinterAddress.TryParse(address, allowDefaultPort: true, out var normalized) ||
+        if (!NetworkPrinterAddress.TryParse(address, out var normalized) ||
             !System.Net.IPAddress.TryParse(normalized.Host, out var printerIp) ||
             printerIp.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
         {

@@ -49,6 +49,12 @@ public sealed class NetworkPrinterScanner : INetworkPrinterScanner
     public const int MaxHostsPerScan = 1024;
 
     /// <summary>
+    /// 스캔 대상을 고정하는 환경 변수(쉼표로 구분한 IPv4 주소). 설정돼 있으면 로컬 서브넷 대신 그 주소만(루프백 포함) 프로브한다.
+    /// IPv4 가 아닌 항목은 건너뛴다(DNS 조회 없음).
+    /// </summary>
+    public const string ScanHostsVariable = "POS_PRINTER_SCAN_HOSTS";
+
+    /// <summary>
     /// 9100 에서 RST 가 난 호스트에 2차로 시도하는 포트와 프로토콜.
     /// </summary>
     public static readonly (int Port, NetworkPrinterProtocol Protocol)[] FallbackPorts =
@@ -67,8 +73,11 @@ public sealed class NetworkPrinterScanner : INetworkPrinterScanner
     // 열거가 예외를 던지면 이번 스캔은 빈 배열로 끝낸다(POS 비차단).
     private readonly Func<IEnumerable<(IPAddress Address, IPAddress Mask)>> _localAddresses;
 
+    // 주입된 열거가 없을 때만 POS_PRINTER_SCAN_HOSTS 를 읽는다.
+    private readonly bool _useConfiguredHosts;
+
     /// <param name="probe">주입형 프로브 — 기존 bool 변형. <c>true</c> 는 Answered, <c>false</c> 는 NoReply 로 매핑되므로 폴백 포트는 시도하지 않는다.</param>
-    /// <param name="localAddresses">주입형 열거(테스트용). 넘기지 않으면 <see cref="LocalIPv4Source"/> 가 쓰인다.</param>
+    /// <param name="localAddresses">주입형 열거(테스트용). 넘기지 않으면 <see cref="ScanHostsVariable"/>, 그것도 없으면 <see cref="LocalIPv4Source"/> 가 쓰인다.</param>
     /// <param name="detailedProbe">주입형 상세 프로브 — 넘기면 다른 프로브보다 우선한다.</param>
     public NetworkPrinterScanner(Func<IPAddress, int, CancellationToken, Task<bool>>? probe = null,
                                  Func<IEnumerable<(IPAddress Address, IPAddress Mask)>>? localAddresses = null,
@@ -84,6 +93,7 @@ public sealed class NetworkPrinterScanner : INetworkPrinterScanner
         // The default enumeration drops the interface name, so CandidateHosts sees only address
         // and mask.
         _localAddresses = localAddresses ?? (() => LocalIPv4().Select(a => (a.Address, a.Mask)));
+        _useConfiguredHosts = localAddresses is null;
     }
 
     /// <summary>
@@ -105,7 +115,7 @@ public sealed class NetworkPrinterScanner : INetworkPrinterScanner
         {
             // The adapter sequence is enumerated inside CandidateHosts, so this try also covers
             // failures raised while enumerating, not just the call.
-            hosts = CandidateHosts(_localAddresses());
+            hosts = (_useConfiguredHosts ? ConfiguredHosts() : null) ?? CandidateHosts(_localAddresses());
         }
         catch (Exception ex)
         {
@@ -226,6 +236,18 @@ public sealed class NetworkPrinterScanner : INetworkPrinterScanner
         }
 
         return null;
+    }
+
+    /// <summary><see cref="ScanHostsVariable"/>의 주소 목록. 설정돼 있지 않으면 null.</summary>
+    private static IReadOnlyList<IPAddress>? ConfiguredHosts()
+    {
+        var value = Environment.GetEnvironmentVariable(ScanHostsVariable);
+        if (string.IsNullOrWhiteSpace(value)) return null;
+        return value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(h => NetworkPrinterAddress.TryCanonicalIPv4(h, out var ip) ? IPAddress.Parse(ip) : null)
+            .OfType<IPAddress>()
+            .Distinct()
+            .ToList();
     }
 
     /// <summary>서브넷 호스트 후보: 대역의 모든 주소(네트워크·브로드캐스트·자기 자신 제외). /24 보다 넓은 대역은 자신이 속한 /24 로 좁힌다.</summary>

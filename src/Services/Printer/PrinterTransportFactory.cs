@@ -87,10 +87,10 @@ public static class PrinterTransportFactory
         // parses as an address.
         if (IsSerial(type, name)) return false;
         var explicitNetwork = (type ?? "") == NetworkType;
-        // Only a slot whose stored type is network gets the xprint rewrite. Names with no type or
-        // another type are parsed without it.
+        // Only a slot whose stored type is network may name its printer by LAN hostname. Names with
+        // no type or another type must be IPv4 addresses.
         var parsed = (explicitNetwork
-            ? NetworkPrinterAddress.TryParse(name, allowXprintRewrite: true, out _)
+            ? NetworkPrinterAddress.TryParse(name, allowHostname: true, out _)
             : NetworkPrinterAddress.TryParse(name, out _));
         return parsed && !SpoolerHasPrinter(name.Trim());
     }
@@ -132,7 +132,7 @@ public static class PrinterTransportFactory
 
         if (IsNetwork(slot))
         {
-            NetworkPrinterAddress.TryParse(slot.Name, allowXprintRewrite: true, out var address);
+            NetworkPrinterAddress.TryParse(slot.Name, allowHostname: true, out var address);
             // The protocol from the parsed address selects LPD, IPP, or the plain network
             // transport. Any other value uses the plain one.
             return address.Protocol switch

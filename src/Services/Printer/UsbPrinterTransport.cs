@@ -135,6 +135,20 @@ public partial class UsbPrinterTransport : IPrinterTransport, IDisposable
     }
 
     /// <summary>
+    /// 시작한 페이지·문서를 역순으로 끝낸 뒤 프린터 핸들을 닫는다. 두 번 불러도 된다.
+    /// </summary>
+    public void Dispose()
+    {
+        if (_handle == IntPtr.Zero) return;
+        if (_pageStarted) EndPagePrinter(_handle);
+        if (_docStarted) EndDocPrinter(_handle);
+        ClosePrinter(_handle);
+        _pageStarted = false;
+        _docStarted = false;
+        _handle = IntPtr.Zero;
+    }
+
+    /// <summary>
     /// Pre-flight check: ask the spooler for the printer's current state and
     /// throw if it's not in a usable state. Called before StartDocPrinter.
     /// </summary>

@@ -54,7 +54,7 @@ public partial class PrinterService
             && BluetoothComPortDetector.IsBluetooth(friendlyName);
     }
 
-    public async Task<PrintResult> PrintOrderFormAsync(Order order, bool isReprint, bool manualOnDemand = false, CancellationToken ct = default)
+    public async Task<PrintResult> PrintOrderFormAsync(Order order, bool isReprint = false, bool manualOnDemand = false, CancellationToken ct = default)
     {
         // A manual print with no slot enabled for order forms goes to every active, named slot
         // instead of returning NoActivePrinters.
@@ -69,7 +69,7 @@ public partial class PrinterService
         return result;
     }
 
-    public async Task<PrintResult> PrintOrderReceiptAsync(Order order, bool isReprint, bool manualOnDemand = false, CancellationToken ct = default)
+    public async Task<PrintResult> PrintOrderReceiptAsync(Order order, bool isReprint = false, bool manualOnDemand = false, CancellationToken ct = default)
     {
         var fallbackToAllActive = manualOnDemand && !HasTypeEnabledSlot(s => s.ActiveReceiptPrint);
         var result = await PrintToActivePrintersAsync(

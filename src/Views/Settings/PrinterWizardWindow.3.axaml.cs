@@ -18,11 +18,6 @@ public partial class PrinterWizardWindow : Window
     public static IDataTemplate DeviceItemTemplate { get; } =
         new FuncDataTemplate<object>((_, _) => BuildDeviceItem());
 
-    public PrinterWizardWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds a fresh card each time the template is used. Nothing is read from the item here;
     /// every value comes from bindings on the item's DataContext, so an item lacking one of these
@@ -96,7 +91,7 @@ public partial class PrinterWizardWindow : Window
             FontSize = 11,
             Foreground = new ImmutableSolidColorBrush(0xFF868B94u),
         };
-        portText.Bind(TextBlock.TextProperty, new Binding("PortName"));
+        portText.Bind(TextBlock.TextProperty, new Binding("Name"));
         info.Children.Add(CreateBadge(0xFFEAEBEEu, new Thickness(6, 2, 6, 2), portText));
 
         // 가상 포트
@@ -106,7 +101,7 @@ public partial class PrinterWizardWindow : Window
             FontSize = 11,
             Foreground = new ImmutableSolidColorBrush(0xFFDC2626u),
         });
-        virtualBadge.Bind(Visual.IsVisibleProperty, new Binding("IsVirtualPort"));
+        virtualBadge.Bind(Visual.IsVisibleProperty, new Binding("IsVirtualComPort"));
         info.Children.Add(virtualBadge);
 
         // 경고
@@ -115,9 +110,9 @@ public partial class PrinterWizardWindow : Window
             FontSize = 11,
             Foreground = new ImmutableSolidColorBrush(0xFFFF6F0Fu),
         };
-        warningText.Bind(TextBlock.TextProperty, new Binding("WarningText"));
+        warningText.Bind(TextBlock.TextProperty, new Binding("ModelHintLabel"));
         var warningBadge = CreateBadge(0xFFFFF3E8u, new Thickness(6, 2, 6, 2), warningText);
-        warningBadge.Bind(Visual.IsVisibleProperty, new Binding("HasWarning"));
+        warningBadge.Bind(Visual.IsVisibleProperty, new Binding("ShowModelHint"));
         info.Children.Add(warningBadge);
 
         // 블루투스
@@ -137,12 +132,12 @@ public partial class PrinterWizardWindow : Window
             FontWeight = FontWeight.Bold,
             Foreground = new ImmutableSolidColorBrush(0xFFFF6F0Fu),
         };
-        warningStatusText.Bind(TextBlock.TextProperty, new Binding("WarningStatusText"));
+        warningStatusText.Bind(TextBlock.TextProperty, new Binding("OccupiedLabel"));
         var warningStatus = CreateBadge(0xFFFFF3E8u, new Thickness(8, 3, 8, 3), warningStatusText);
-        // Both status badges share column 1 and overlap, so ShowWarningStatus and
-        // ShowNeutralStatus should not both be true.
+        // Both status badges share column 1 and overlap, so IsOccupied and
+        // ShowRecommendation should not both be true.
         Grid.SetColumn(warningStatus, 1);
-        warningStatus.Bind(Visual.IsVisibleProperty, new Binding("ShowWarningStatus"));
+        warningStatus.Bind(Visual.IsVisibleProperty, new Binding("IsOccupied"));
         grid.Children.Add(warningStatus);
 
         var neutralStatusText = new TextBlock
@@ -151,10 +146,10 @@ public partial class PrinterWizardWindow : Window
             FontWeight = FontWeight.Bold,
             Foreground = new ImmutableSolidColorBrush(0xFF868B94u),
         };
-        neutralStatusText.Bind(TextBlock.TextProperty, new Binding("NeutralStatusText"));
+        neutralStatusText.Bind(TextBlock.TextProperty, new Binding("RecommendationLabel"));
         var neutralStatus = CreateBadge(0xFFEAEBEEu, new Thickness(8, 3, 8, 3), neutralStatusText);
         Grid.SetColumn(neutralStatus, 1);
-        neutralStatus.Bind(Visual.IsVisibleProperty, new Binding("ShowNeutralStatus"));
+        neutralStatus.Bind(Visual.IsVisibleProperty, new Binding("ShowRecommendation"));
         grid.Children.Add(neutralStatus);
 
         return button;

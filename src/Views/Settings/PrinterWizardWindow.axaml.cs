@@ -9,6 +9,11 @@ public partial class PrinterWizardWindow : Window
     public PrinterWizardWindow()
     {
         InitializeComponent();
+        // 매수 선택 상자는 숫자 대신 "N장"으로 보여 준다.
+        OrderFormCountCombo.ItemTemplate = CreateSheetCountItemTemplate();
+        OrderFormCountCombo.SelectionBoxItemTemplate = CreateSheetCountSelectionTemplate();
+        ReceiptCountCombo.ItemTemplate = CreateSheetCountItemTemplate();
+        ReceiptCountCombo.SelectionBoxItemTemplate = CreateSheetCountSelectionTemplate();
         DataContextChanged += (_, _) =>
         {
             if (DataContext is PrinterWizardViewModel vm)

@@ -1,5 +1,0 @@
-using Avalonia.Controls;
-using welretec.ViewModels;
-
-namespace welretec.Views.Settings;
-public partial class PrinterWizardWindow : Window {}

@@ -47,7 +47,7 @@ public class LocalStorageService
     {
         try
         {
-            File.Delete(PathOf(key));
+            if (HasStoredData(key)) File.Delete(PathOf(key));
         }
         catch (Exception ex)
         {

@@ -801,7 +801,7 @@ public partial class MainWindowViewModel : ViewModelBase
         // The old service is disposed before it is replaced. The handlers below compare against
         // _notificationService, so handlers of a replaced instance stop at their next check.
         _notificationService?.Dispose();
-        var notifications = new NotificationService(_eventService, accountInfo, settings: _appSettings);
+        var notifications = new NotificationService(_eventService, accountInfo, appSettings: _appSettings);
         _notificationService = notifications;
 
         notifications.OnAcceptOrder += async (orderId, prepTime) =>

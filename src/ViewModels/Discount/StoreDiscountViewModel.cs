@@ -100,6 +100,9 @@ namespace welretec.ViewModels.Discount
             InitializeTask = InitializeAsync();
         }
 
+        /// <summary>홈으로 돌아갈 때 넘겨주는 업데이트 상태(홈의 업데이트 배너).</summary>
+        public Update.AppUpdateViewModel? AppUpdate { get; init; }
+
         public StoreDiscountViewModel() : this(
             new NavigationService(), new AccountInfo(), null, null, null)
         {
@@ -876,7 +879,7 @@ namespace welretec.ViewModels.Discount
             // Marks the view model as left before navigating, so pending loads and previews drop
             // their results.
             OnNavigationLeave();
-            _navigation.NavigateTo(new HomeViewModel(_navigation, _accountInfo, _eventService, _appSettings, _printerService));
+            _navigation.NavigateTo(new HomeViewModel(_navigation, _accountInfo, _eventService, _appSettings, _printerService, AppUpdate));
         }
 
         public void OnNavigationLeave()

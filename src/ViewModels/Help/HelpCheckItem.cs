@@ -29,6 +29,9 @@ public partial class HelpCheckItem : ObservableObject
 
     public bool RequiresSelection => RequiresPrinterComparison || RequiresBrowserSetup;
 
+    /// <summary>브라우저 설정 콤보를 보일지. 두 플래그가 다 있으면 출력 비교 콤보만 보인다.</summary>
+    public bool ShowsBrowserSetupOptions => RequiresBrowserSetup && !RequiresPrinterComparison;
+
     /// <summary>
     /// When both flags are set, the printer comparison decides. Items that need a selection count
     /// as answered by any choice, even NotChecked, whatever IsChecked holds.
@@ -59,7 +62,7 @@ public partial class HelpCheckItem : ObservableObject
 
     public HelpCheckItem(
         string title,
-        string detail,
+        string detail = "",
         bool requiresPrinterComparison = false,
         bool requiresBrowserSetup = false)
     {

@@ -147,21 +147,21 @@ public partial class HomeViewModel : ViewModelBase, INavigationLeave
     {
         // Detach before navigating, because the same event service is handed to the next screen.
         UnsubscribeEvents();
-        _navigation.NavigateTo(new OrderManagement.OrderManagementViewModel(_navigation, _accountInfo, _eventService, _printerService, _appSettings));
+        _navigation.NavigateTo(new OrderManagement.OrderManagementViewModel(_navigation, _accountInfo, _eventService, _printerService, _appSettings) { AppUpdate = AppUpdate });
     }
 
     [RelayCommand]
     private void NavigateToMenuManagement()
     {
         UnsubscribeEvents();
-        _navigation.NavigateTo(new MenuManagement.MenuManagementViewModel(_navigation, _accountInfo, _eventService, _appSettings, _printerService));
+        _navigation.NavigateTo(new MenuManagement.MenuManagementViewModel(_navigation, _accountInfo, _eventService, _appSettings, _printerService) { AppUpdate = AppUpdate });
     }
 
     [RelayCommand]
     private void NavigateToStoreDiscount()
     {
         UnsubscribeEvents();
-        _navigation.NavigateTo(new Discount.StoreDiscountViewModel(_navigation, _accountInfo, _eventService, _appSettings, _printerService));
+        _navigation.NavigateTo(new Discount.StoreDiscountViewModel(_navigation, _accountInfo, _eventService, _appSettings, _printerService) { AppUpdate = AppUpdate });
     }
 
     [RelayCommand]
@@ -170,7 +170,9 @@ public partial class HomeViewModel : ViewModelBase, INavigationLeave
         UnsubscribeEvents();
         // A null tab gives a null tab name.
         var tabName = tab?.ToString();
-        _navigation.NavigateTo(new Settings.SettingsViewModel(_navigation, _accountInfo, _appSettings, _printerService, tabName, null, null, null, NetworkPrinterScanner.Default));
+        _navigation.NavigateTo(new Settings.SettingsViewModel(_navigation, _accountInfo, _appSettings, _printerService, tabName, null, null,
+            () => _navigation.NavigateTo(new HomeViewModel(_navigation, _accountInfo, _eventService, _appSettings, _printerService, AppUpdate)),
+            NetworkPrinterScanner.Default));
     }
 
     [RelayCommand]

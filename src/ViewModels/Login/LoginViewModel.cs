@@ -51,8 +51,8 @@ namespace welretec.ViewModels.Login
         public string LoginButtonText => RequiresLoginPrompt ? "다른 계정으로 로그인" : "당근으로 시작하기";
 
         public Help.HelpRequestViewModel HelpRequest { get; } = new(
-            isPreLoginMode: true,
-            sendPreLoginReport: LogReportService.SendUnauthenticatedAsync);
+            requiresStoreName: true,
+            send: LogReportService.SendUnauthenticatedAsync);
 
         public LoginViewModel(
             OidcAuthService oidcAuth,
@@ -175,7 +175,7 @@ namespace welretec.ViewModels.Login
                 step = "authorize";
                 StatusMessage = "당근 계정으로 로그인 중…";
                 AppLogger.Info("Login", $"로그인 authorize 시작 (prompt_login={promptLogin})");
-                var code = await _oidcAuth.AuthorizeAsync(cts.Token, promptLogin: promptLogin);
+                var code = await _oidcAuth.AuthorizeAsync(cts.Token, forceLogin: promptLogin);
 
                 step = "token";
                 StatusMessage = "로그인 정보 확인 중…";

@@ -69,7 +69,7 @@ namespace welretec.ViewModels.MenuManagement
             {
                 if (!HasValidDiscount) return "";
                 // For example, 1500 off 6000 shows 25%, and a Percent value of 0.15 shows 15%.
-                int percent = Discount!.DiscountMethod != MenuDiscount.DiscountMethodType.Percent
+                int percent = Discount!.DiscountMethod != DiscountMethod.Rate
                     ? (int)Math.Round(Discount.DiscountValue / Price * 100)
                     : (int)Math.Round(Discount.DiscountValue * 100);
                 return $"{percent}%";
@@ -107,7 +107,7 @@ namespace welretec.ViewModels.MenuManagement
 
             //   - Percent: Math.round((price - price * discountValue) / 10) * 10 (10원 단위 반올림)
             //   - 그 외:   price - discountValue (절대 값 차감)
-            var discounted = Discount.DiscountMethod == MenuDiscount.DiscountMethodType.Percent
+            var discounted = Discount.DiscountMethod == DiscountMethod.Rate
                 ? (int)(Math.Round((Price - Price * Discount.DiscountValue) / 10) * 10)
                 : Price - (int)Discount.DiscountValue;
 

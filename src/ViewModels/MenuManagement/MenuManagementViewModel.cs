@@ -85,6 +85,9 @@ namespace welretec.ViewModels.MenuManagement
             InitializeTask = InitializeAsync();
         }
 
+        /// <summary>홈으로 돌아갈 때 넘겨주는 업데이트 상태(홈의 업데이트 배너).</summary>
+        public Update.AppUpdateViewModel? AppUpdate { get; init; }
+
         /// <summary>디자인 타임 전용 생성자 (XAML 미리보기 지원) — 실제 의존성 없이 빈 ViewModel 제공</summary>
         public MenuManagementViewModel()
             : this(new NavigationService(), new AccountInfo())
@@ -285,7 +288,7 @@ namespace welretec.ViewModels.MenuManagement
         {
             // Polling stops and items are disposed before the home screen is created.
             OnNavigationLeave();
-            _navigation.NavigateTo(new HomeViewModel(_navigation, _accountInfo, _eventService, _appSettings, _printerService));
+            _navigation.NavigateTo(new HomeViewModel(_navigation, _accountInfo, _eventService, _appSettings, _printerService, AppUpdate));
         }
 
         public void OnNavigationLeave()

@@ -72,6 +72,9 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
 
     public Task InitializeTask { get; }
 
+    /// <summary>홈으로 돌아갈 때 넘겨주는 업데이트 상태(홈의 업데이트 배너).</summary>
+    public Update.AppUpdateViewModel? AppUpdate { get; init; }
+
     // For designer
     public OrderManagementViewModel() : this(new NavigationService(), new AccountInfo()) { }
 
@@ -876,7 +879,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
     {
         UnsubscribeEvents();
         // The home screen receives the same event service, settings and printer instances.
-        _navigation.NavigateTo(new HomeViewModel(_navigation, _accountInfo, _eventService, _appSettings, _printerService));
+        _navigation.NavigateTo(new HomeViewModel(_navigation, _accountInfo, _eventService, _appSettings, _printerService, AppUpdate));
     }
 
     [RelayCommand]
@@ -886,7 +889,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
         IsPrinting = true;
         try
         {
-            var result = await _printerService.PrintOrderFormAsync(SelectedOrder);
+            var result = await _printerService.PrintOrderFormAsync(SelectedOrder, manualOnDemand: true);
             ShowStatus(result.ToUserMessage("주문서를 출력했습니다."), !result.AllSucceeded);
         }
         catch (Exception ex)
@@ -903,7 +906,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
         IsPrinting = true;
         try
         {
-            var result = await _printerService.PrintOrderReceiptAsync(SelectedOrder);
+            var result = await _printerService.PrintOrderReceiptAsync(SelectedOrder, manualOnDemand: true);
             ShowStatus(result.ToUserMessage("영수증을 출력했습니다."), !result.AllSucceeded);
         }
         catch (Exception ex)

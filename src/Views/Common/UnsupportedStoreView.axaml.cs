@@ -6,8 +6,6 @@ public partial class UnsupportedStoreView : UserControl
 {
     public UnsupportedStoreView()
     {
-        // Loads the markup, whose uncompiled bindings resolve Title, IsTitleVisible, Message and
-        // Description on the DataContext at runtime.
         InitializeComponent();
     }
 }

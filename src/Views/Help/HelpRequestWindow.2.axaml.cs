@@ -1,9 +1,5 @@
-using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Data;
-using Avalonia.Data.Converters;
-using Avalonia.Markup.Xaml;
-using CommunityToolkit.Mvvm.Input;
+using Avalonia.Controls.Templates;
 using welretec.ViewModels.Help;
 
 namespace welretec.Views.Help
@@ -12,8 +8,12 @@ namespace welretec.Views.Help
     {
         public HelpRequestWindow()
         {
-            // Loads the paired .axaml markup; skipping it leaves the window empty.
-            AvaloniaXamlLoader.Load(this);
+            // 생성된 InitializeComponent 가 .axaml 을 읽고 이름 붙은 컨트롤(ChecklistItems 등)을 채운다.
+            InitializeComponent();
+            // 체크리스트 카드는 .3 의 CreateChecklistItemView 가 그린다(FindResource 를 쓰므로 인스턴스 메서드).
+            ChecklistItems.ItemTemplate = new FuncDataTemplate<HelpCheckItem>((_, _) => CreateChecklistItemView());
+            Closing += OnWindowClosing;
+            KeyDown += OnWindowKeyDown;
         }
     }
 }

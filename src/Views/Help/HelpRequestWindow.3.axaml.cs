@@ -41,9 +41,9 @@ namespace welretec.Views.Help
 				HorizontalAlignment = HorizontalAlignment.Left,
 				HorizontalContentAlignment = HorizontalAlignment.Left
 			};
-			// The check box and the bold title below bind to IsInformational and its negation, so
+			// The check box and the bold title below bind to RequiresSelection and its negation, so
 			// exactly one of them shows the Title.
-			checkBox.Bind(Visual.IsVisibleProperty, new Binding("!IsInformational"));
+			checkBox.Bind(Visual.IsVisibleProperty, new Binding("!RequiresSelection"));
 			checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked"));
 
 			var checkBoxTitle = new TextBlock
@@ -63,7 +63,7 @@ namespace welretec.Views.Help
 				FontWeight = FontWeight.Bold,
 				Margin = new Thickness(32.0, 0.0, 0.0, 0.0)
 			};
-			infoTitle.Bind(Visual.IsVisibleProperty, new Binding("IsInformational"));
+			infoTitle.Bind(Visual.IsVisibleProperty, new Binding("RequiresSelection"));
 			infoTitle.Bind(TextBlock.TextProperty, new Binding("Title"));
 			if (titleFontSize is double infoTitleSize)
 			{
@@ -77,14 +77,14 @@ namespace welretec.Views.Help
 				LineHeight = 21.0,
 				Margin = new Thickness(32.0, 0.0, 0.0, 0.0)
 			};
-			description.Bind(TextBlock.TextProperty, new Binding("Description"));
+			description.Bind(TextBlock.TextProperty, new Binding("Detail"));
 			if (detailForeground is IBrush detailBrush)
 			{
 				description.Foreground = detailBrush;
 			}
-			// Hidden when Description is null or empty, so the panel's 8-pixel spacing leaves no
+			// Hidden when Detail is null or empty, so the panel's 8-pixel spacing leaves no
 			// blank row.
-			description.Bind(Visual.IsVisibleProperty, new Binding("Description")
+			description.Bind(Visual.IsVisibleProperty, new Binding("Detail")
 			{
 				Converter = StringConverters.IsNotNullOrEmpty
 			});
@@ -102,7 +102,7 @@ namespace welretec.Views.Help
 			};
 			browserSetupComboBox.Bind(Visual.IsVisibleProperty, new Binding("ShowsBrowserSetupOptions"));
 			browserSetupComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("BrowserSetupOptions"));
-			browserSetupComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedBrowserSetupOption"));
+			browserSetupComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedBrowserSetup"));
 			// The placeholder is not an accessible name, so screen readers get this label instead.
 			AutomationProperties.SetName(browserSetupComboBox, "웹 브라우저 설정 결과");
 			panel.Children.Add(browserSetupComboBox);
@@ -117,9 +117,9 @@ namespace welretec.Views.Help
 				Margin = new Thickness(32.0, 0.0, 0.0, 0.0),
 				ItemTemplate = new FuncDataTemplate<PrinterComparisonOption>((option, _) => CreatePrinterComparisonOptionView())
 			};
-			printerComparisonComboBox.Bind(Visual.IsVisibleProperty, new Binding("ShowsPrinterComparisonOptions"));
-			printerComparisonComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("PrinterComparisonOptions"));
-			printerComparisonComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedPrinterComparisonOption"));
+			printerComparisonComboBox.Bind(Visual.IsVisibleProperty, new Binding("RequiresPrinterComparison"));
+			printerComparisonComboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("ComparisonOptions"));
+			printerComparisonComboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedComparison"));
 			AutomationProperties.SetName(printerComparisonComboBox, "다른 프로그램 종료 후 출력 결과");
 			panel.Children.Add(printerComparisonComboBox);
 

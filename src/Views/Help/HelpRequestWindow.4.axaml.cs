@@ -15,6 +15,12 @@ namespace welretec.Views.Help
         private static readonly FuncDataTemplate<object> DescriptionItemTemplate =
             new FuncDataTemplate<object>((item, scope) => CreateBoundTextBlock("Description"));
 
+        /// <summary>브라우저 설정 결과 콤보의 한 줄(선택지 Label).</summary>
+        private static Control CreateBrowserSetupOptionView() => CreateBoundTextBlock("Label");
+
+        /// <summary>다른 프로그램 종료 후 출력 결과 콤보의 한 줄(선택지 Label).</summary>
+        private static Control CreatePrinterComparisonOptionView() => CreateBoundTextBlock("Label");
+
         private static Control CreateBoundTextBlock(string propertyPath)
         {
             var textBlock = new TextBlock();

@@ -18,7 +18,7 @@ namespace welretec.Views.Help
             return ShowAsync(vm, parent);
         }
 
-        internal static async Task ShowAsync(HelpRequestViewModel vm, Window parent)
+        internal static async Task ShowAsync(HelpRequestViewModel vm, Window? parent)
         {
             // One dialog at a time; without a parent window nothing opens.
             if (vm.IsOpen || parent is null) return;

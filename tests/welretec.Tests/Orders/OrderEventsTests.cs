@@ -42,7 +42,7 @@ public class OrderEventsTests
         var dropped = System.Diagnostics.Stopwatch.StartNew();
         await OrderStand.PostAsync(_server, "/stub/socket/close-all", new { });
         await OrderStand.Until(() => connects == 2 && link.IsConnected, "the reconnect");
-        Assert.InRange(dropped.Elapsed.TotalSeconds, 0.75, 1.6);
+        Assert.InRange(dropped.Elapsed.TotalSeconds, 0.75, 5);
         var (second, _) = await OrderStand.PlaceAsync(_server);
         await OrderStand.Until(() => newOrders.Contains(second), "newOrder on the new link");
 

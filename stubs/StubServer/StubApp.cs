@@ -33,6 +33,10 @@ public static class StubApp
         Orders.Map(app, state);
         OrderSocket.Map(app, state);
         RawPrinter.Map(app, state);
+        Store.Map(app, state);
+        Notices.Map(app, state);
+        Menus.Map(app, state);
+        Discounts.Map(app, state);
         BrowserPages.Map(app, state); // last: holds the fallback route
         return app;
     }

@@ -339,7 +339,17 @@ public partial class OperationStatusViewModel : ObservableObject
         }
     }
 
-    private static void StartKycCertification()
+    // KYC 인증은 비즈니스 사이트의 매장 프로필 페이지에서 한다. 운영 시간 링크처럼 브라우저로 연다.
+    private void StartKycCertification()
     {
+        var url = $"{AppConfig.ValnovexBusinessBaseUrl}/profile/{_businessAccountId}";
+        try
+        {
+            BrowserLauncher.OpenUrl(url, false);
+        }
+        catch (Exception ex)
+        {
+            AppLogger.Error("OperationStatus", "StartKycCertification failed: " + ex.Message);
+        }
     }
 }

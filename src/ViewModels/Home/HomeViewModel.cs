@@ -180,7 +180,7 @@ public partial class HomeViewModel : ViewModelBase, INavigationLeave
     {
         try
         {
-            BrowserLauncher.OpenUrl("https://pos-guide.example/guide#receipt");
+            BrowserLauncher.OpenUrl(AppConfig.PosGuideUrl);
         }
         catch (Exception ex)
         {

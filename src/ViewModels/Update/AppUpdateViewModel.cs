@@ -21,6 +21,7 @@ public partial class AppUpdateViewModel : ObservableObject
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsMandatory))]
     [NotifyPropertyChangedFor(nameof(IsRecommended))]
+    [NotifyPropertyChangedFor(nameof(IsUpdateRequired))]
     private UpdateLevel _level = UpdateLevel.None;
 
     public bool IsMandatory => Level == UpdateLevel.Mandatory;
@@ -30,13 +31,21 @@ public partial class AppUpdateViewModel : ObservableObject
     /// </summary>
     public bool IsRecommended => Level == UpdateLevel.Recommended && !_recommendedDismissed;
 
+    /// <summary>홈의 "업데이트 필요" 배너: 필수이거나 추천(닫지 않은) 업데이트가 있을 때.</summary>
+    public bool IsUpdateRequired => IsMandatory || IsRecommended;
+
+    /// <summary>홈 배너가 "업데이트 필요" 대신 진행 상태 문구를 보이는 동안.</summary>
+    public bool IsInProgress => IsApplying || HasRestartStatusMessage;
+
     [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(IsInProgress))]
     private bool _isApplying;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasRestartStatusMessage))]
     [NotifyPropertyChangedFor(nameof(RestartStatusShortMessage))]
     [NotifyPropertyChangedFor(nameof(RestartStatusTooltip))]
+    [NotifyPropertyChangedFor(nameof(IsInProgress))]
     private string _restartStatusMessage = "";
 
     // "다시 눌러주세요" 선택지 대신 내부에서 자동 재시도하는 제한. HandleStagedAsync가 ~100ms마다
@@ -122,6 +131,7 @@ public partial class AppUpdateViewModel : ObservableObject
         Level = level;
         // Level 변경의 IsRecommended 알림만으로는 배너 바인딩이 안 걸릴 수 있어 명시 통지(채번기 규칙 연결).
         OnPropertyChanged(nameof(IsRecommended));
+        OnPropertyChanged(nameof(IsUpdateRequired));
     }
 
     /// <summary>추천 배너의 [닫기]. 닫은 동안 IsRecommended=false, 설정 버튼/서비스 등록은 유지.</summary>
@@ -131,6 +141,7 @@ public partial class AppUpdateViewModel : ObservableObject
         // Dismissal lasts only until SetLevel receives Recommended again.
         _recommendedDismissed = true;
         OnPropertyChanged(nameof(IsRecommended));
+        OnPropertyChanged(nameof(IsUpdateRequired));
     }
 
     /// <summary>업데이트가 발견된 즉시 적용 — 재시작하면 새 버전으로 시작(채번기 확인창 없이 단순화).</summary>

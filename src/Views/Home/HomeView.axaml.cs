@@ -30,6 +30,11 @@ namespace welretec.Views.Home
         /// </summary>
         private static readonly IBrush TransparentBrush = new ImmutableSolidColorBrush(0x00FFFFFFu);
 
+        public HomeView()
+        {
+            BuildContent(this);
+        }
+
         /// <summary>
         /// Builds the whole visual tree in code between BeginInit and EndInit. It then attaches a
         /// name scope, so RightColumn, NoticeItems, UpdateButton, UpdateBanner and PosGuideCard can
@@ -101,7 +106,7 @@ namespace welretec.Views.Home
             // the bottom edge first and the KYC banner, docked bottom later, sits above it. The
             // stats stack is added last and fills what is left.
             DockPanel.SetDock(historyButton, Dock.Bottom);
-            historyButton.Bind(Button.CommandProperty, new Binding("OpenOrderHistoryCommand"));
+            historyButton.Bind(Button.CommandProperty, new Binding("NavigateToOrderManagementCommand"));
             ordersPanel.Children.Add(historyButton);
 
             var kycText = new StackPanel { Spacing = 4 };
@@ -155,7 +160,7 @@ namespace welretec.Views.Home
             DockPanel.SetDock(kycBanner, Dock.Bottom);
             // The banner shows whenever KycNotice is non-null. Its wording is fixed here and does
             // not come from the notice value.
-            kycBanner.Bind(Visual.IsVisibleProperty, new Binding("OperationStatus.KycNotice") { Converter = ObjectConverters.IsNotNull });
+            kycBanner.Bind(Visual.IsVisibleProperty, new Binding("OperationStatus.KycRemainingDays") { Converter = ObjectConverters.IsNotNull });
             ordersPanel.Children.Add(kycBanner);
 
             var orderStats = new StackPanel { Margin = new Thickness(0, 30, 0, 0), Spacing = 0 };
@@ -200,7 +205,7 @@ namespace welretec.Views.Home
             orderStats.Children.Add(CreateDivider(view, new Thickness(0, 0, 0, 18)));
             orderStats.Children.Add(CreateOrderRow(view, "조리 중 주문", "CookingOrderCount", new Thickness(0, 0, 0, 16)));
             orderStats.Children.Add(CreateDivider(view, new Thickness(0, 0, 0, 18)));
-            orderStats.Children.Add(CreateOrderRow(view, "전달 완료 주문", "DeliveredOrderCount", new Thickness(0, 0, 0, 16)));
+            orderStats.Children.Add(CreateOrderRow(view, "전달 완료 주문", "CompletedOrderCount", new Thickness(0, 0, 0, 16)));
             orderStats.Children.Add(CreateDivider(view, new Thickness(0, 0, 0, 18)));
             orderStats.Children.Add(CreateOrderRow(view, "취소 주문", "CanceledOrderCount", new Thickness(0)));
             ordersPanel.Children.Add(orderStats);
@@ -214,15 +219,15 @@ namespace welretec.Views.Home
             managePanel.Children.Add(CreateTitle(view, "관리", 24));
 
             var menuList = new StackPanel { Margin = new Thickness(0, 18, 0, 0), Spacing = 0 };
-            menuList.Children.Add(CreateMenuButton(view, "품절관리", "OpenSoldOutCommand", null));
+            menuList.Children.Add(CreateMenuButton(view, "품절관리", "NavigateToMenuManagementCommand", null));
             menuList.Children.Add(CreateDivider(view, new Thickness(0)));
-            menuList.Children.Add(CreateMenuButton(view, "할인설정", "OpenDiscountCommand", null));
+            menuList.Children.Add(CreateMenuButton(view, "할인설정", "NavigateToStoreDiscountCommand", null));
             menuList.Children.Add(CreateDivider(view, new Thickness(0)));
             // Printing and alerts share OpenSettingsCommand. The parameter "printer" or "alert" is
             // the only thing that tells them apart.
-            menuList.Children.Add(CreateMenuButton(view, "프린트", "OpenSettingsCommand", "printer"));
+            menuList.Children.Add(CreateMenuButton(view, "프린트", "NavigateToSettingsCommand", "printer"));
             menuList.Children.Add(CreateDivider(view, new Thickness(0)));
-            menuList.Children.Add(CreateMenuButton(view, "알림 · 주문", "OpenSettingsCommand", "alert"));
+            menuList.Children.Add(CreateMenuButton(view, "알림 · 주문", "NavigateToSettingsCommand", "alert"));
             managePanel.Children.Add(menuList);
 
             // Right column
@@ -265,8 +270,8 @@ namespace welretec.Views.Home
             });
             // Columns 0 and 2 hold the two buttons. The 10-wide column 1 is only a gap between
             // them.
-            pager.Children.Add(CreatePagerButton(view, 0, "Notice.PreviousPageCommand", "/Assets/Icons/chevron_left_24.png"));
-            pager.Children.Add(CreatePagerButton(view, 2, "Notice.NextPageCommand", "/Assets/Icons/chevron_right_24.png"));
+            pager.Children.Add(CreatePagerButton(view, 0, "NoticeList.PrevPageCommand", "/Assets/Icons/chevron_left_24.png"));
+            pager.Children.Add(CreatePagerButton(view, 2, "NoticeList.NextPageCommand", "/Assets/Icons/chevron_right_24.png"));
             noticePanel.Children.Add(pager);
 
             var noticeList = new Panel
@@ -285,12 +290,12 @@ namespace welretec.Views.Home
             };
             // The empty-state text and the item list overlap in the same Panel. Only
             // Notice.IsEmpty decides whether the text shows.
-            emptyNotice.Bind(Visual.IsVisibleProperty, new Binding("Notice.IsEmpty"));
+            emptyNotice.Bind(Visual.IsVisibleProperty, new Binding("NoticeList.IsEmpty"));
             noticeList.Children.Add(emptyNotice);
 
             var noticeItems = new ItemsControl { Name = "NoticeItems" };
             nameScope.Register("NoticeItems", noticeItems);
-            noticeItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("Notice.Items"));
+            noticeItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("NoticeList.Notices"));
             // Hides the divider inside the last item container only, so no line trails the final
             // notice. NthLastChild(0, 1) matches just the last child, and the rule needs item
             // content to carry a Border with class "noticeDivider".
@@ -312,7 +317,7 @@ namespace welretec.Views.Home
             });
             // The template ignores its data argument, so each notice row must get its values from
             // bindings against the item set as its DataContext.
-            noticeItems.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateNoticeItem());
+            noticeItems.ItemTemplate = new FuncDataTemplate<object>((_, _) => view.BuildNoticeItemContent());
             noticeList.Children.Add(noticeItems);
             noticePanel.Children.Add(noticeList);
 
@@ -337,7 +342,7 @@ namespace welretec.Views.Home
             };
             // The "!" prefix negates the binding, so "업데이트 필요" shows only while no update is in
             // progress and the status text only while one is. Exactly one of the two is visible.
-            updateRequired.Bind(Visual.IsVisibleProperty, new Binding("!Update.IsInProgress"));
+            updateRequired.Bind(Visual.IsVisibleProperty, new Binding("!AppUpdate.IsInProgress"));
 
             var updateStatus = new TextBlock
             {
@@ -347,9 +352,9 @@ namespace welretec.Views.Home
                 Foreground = FindBrush(view, "Carrot500Brush"),
                 VerticalAlignment = VerticalAlignment.Center,
             };
-            updateStatus.Bind(TextBlock.TextProperty, new Binding("Update.StatusText"));
-            updateStatus.Bind(ToolTip.TipProperty, new Binding("Update.ToolTipText"));
-            updateStatus.Bind(Visual.IsVisibleProperty, new Binding("Update.IsInProgress"));
+            updateStatus.Bind(TextBlock.TextProperty, new Binding("AppUpdate.RestartStatusShortMessage"));
+            updateStatus.Bind(ToolTip.TipProperty, new Binding("AppUpdate.RestartStatusTooltip"));
+            updateStatus.Bind(Visual.IsVisibleProperty, new Binding("AppUpdate.IsInProgress"));
 
             var updateMessage = new StackPanel
             {
@@ -385,11 +390,11 @@ namespace welretec.Views.Home
             nameScope.Register("UpdateButton", updateButton);
             Grid.SetColumn(updateButton, 1);
             updateButton.Classes.Add("updateAction");
-            updateButton.Bind(Button.CommandProperty, new Binding("Update.UpdateCommand"));
+            updateButton.Bind(Button.CommandProperty, new Binding("AppUpdate.RestartCommand"));
             // Enabling follows Update.IsBusy, not IsInProgress, so the button can be disabled by a
             // different flag than the one that swaps the message text.
-            updateButton.Bind(InputElement.IsEnabledProperty, new Binding("!Update.IsBusy"));
-            updateButton.Bind(ToolTip.TipProperty, new Binding("Update.ToolTipText"));
+            updateButton.Bind(InputElement.IsEnabledProperty, new Binding("!AppUpdate.IsApplying"));
+            updateButton.Bind(ToolTip.TipProperty, new Binding("AppUpdate.RestartStatusTooltip"));
             // One style per state keeps the update button transparent with a gray border while
             // hovered, pressed or disabled. Each lambda captures its own foreach variable, so
             // every style gets its own state class.
@@ -425,7 +430,7 @@ namespace welretec.Views.Home
             };
             nameScope.Register("UpdateBanner", updateBanner);
             Grid.SetRow(updateBanner, 2);
-            updateBanner.Bind(Visual.IsVisibleProperty, new Binding("Update.IsUpdateRequired"));
+            updateBanner.Bind(Visual.IsVisibleProperty, new Binding("AppUpdate.IsUpdateRequired"));
             rightColumn.Children.Add(updateBanner);
 
             // Usage guide card
@@ -462,7 +467,7 @@ namespace welretec.Views.Home
             // Visual order follows the row index, not the order children are added. The notice
             // card stretches in row 0, this card sits in row 1 and the update banner in row 2.
             Grid.SetRow(guideCard, 1);
-            guideCard.Bind(Button.CommandProperty, new Binding("OpenGuideCommand"));
+            guideCard.Bind(Button.CommandProperty, new Binding("OpenPosGuideCommand"));
             rightColumn.Children.Add(guideCard);
 
             // Temporary closing dialog

@@ -33,7 +33,7 @@ namespace welretec.Views.Home
             row.Classes.Add("noticeRow");
             // The row's DataContext is the notice itself, so the command is taken from the
             // DataContext of the element named "NoticeItems", resolved in this view's name scope.
-            row.Bind(Button.CommandProperty, new Binding("DataContext.Notice.OpenNoticeCommand")
+            row.Bind(Button.CommandProperty, new Binding("DataContext.NoticeList.OpenNoticeCommand")
             {
                 ElementName = "NoticeItems",
                 NameScope = new WeakReference<INameScope?>(nameScope)

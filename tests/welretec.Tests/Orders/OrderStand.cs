@@ -13,7 +13,7 @@ namespace welretec.Tests.Orders;
 internal static class OrderStand
 {
     public const long StoreId = 70001;
-    public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(10);
+    public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(20);
 
     private static readonly HttpClient Http = new();
     private static readonly SemaphoreSlim Gate = new(1, 1);

@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace welretec.Views.Discount;
+
+public partial class StoreDiscountView : UserControl
+{
+    public StoreDiscountView()
+    {
+        InitializeComponent();
+    }
+}

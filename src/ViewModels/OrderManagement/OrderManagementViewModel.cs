@@ -142,7 +142,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
         if (PrepTime > MinPrepMinutes) PrepTime -= 5;
     }
 
-    [ObservableProperty] private bool _isActionLoading;
+    [ObservableProperty] [NotifyPropertyChangedFor(nameof(CanRenotify))] private bool _isActionLoading;
     [ObservableProperty] private bool _isCancelDialogOpen;
     [ObservableProperty] private bool _isCompletePickupConfirmOpen;
     [ObservableProperty] private bool _isPhoneDialogOpen;
@@ -348,6 +348,13 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
                         SelectedOrder = NewOrders.FirstOrDefault() ?? InProgressOrders.FirstOrDefault();
                     else if (fresh.Status != currentSelected.Status)
                         SelectedOrder = fresh;
+                    else
+                    {
+                        // The kept instance takes its fresh copy's place, so the list still holds
+                        // the selected order and can show it selected.
+                        var list = NewOrders.Contains(fresh) ? NewOrders : InProgressOrders;
+                        list[list.IndexOf(fresh)] = currentSelected;
+                    }
                 }
                 else
                 {
@@ -856,10 +863,9 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
     private async Task RenotifyAsync()
     {
         // CanRenotify already includes !IsActionLoading, so this also rejects a call while another
-        // action runs. Because it is computed, its change is raised by hand.
+        // action runs.
         if (!CanRenotify || SelectedOrder == null) return;
         IsActionLoading = true;
-        OnPropertyChanged(nameof(CanRenotify));
         try
         {
             await _orderApi.RenotifyPreparationCompleteAsync(SelectedOrder.Id);

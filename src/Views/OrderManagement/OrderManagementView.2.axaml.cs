@@ -1,69 +1,18 @@
-using System;
-using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
 using Avalonia.Controls.Primitives;
-using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
-using Avalonia.Interactivity;
-using Avalonia.Media;
 using Avalonia.Input;
 using Avalonia.Layout;
+using Avalonia.Media;
 using Avalonia.Styling;
-using obnelor_pos.Services;
-using Avalonia.Threading;
-using welretec.Models;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Messaging;
-using LabelTem = welretec.Models.LabelTem;
-using System.Text.Json;
-using welretec.Views.Settings;
-using welretec.Utils;
-using Avalonia.Markup.Xaml;
 
 namespace welretec.Views.OrderManagement
 {
     public partial class OrderManagementView : UserControl
     {
-        public OrderManagementView()
-        {
-            // Themes are built in the constructor, before the view is attached to any parent.
-            InitializeOrderCardThemes();
-
-            // Parents and their DataContexts are only known once the view is loaded.
-            Loaded += (s, e) =>
-            {
-
-                // Дополнительно: при загрузке окна также обновляем индикацию
-                UpdatePrintSettingsIndicator();
-
-                Debug.Log("OrderManagementView отоброжен");
-
-                // Debug: list ancestors and their DataContext types to trace where UserService is provided
-                try
-                {
-                    var current = this as Avalonia.Controls.Control;
-                    var depth = 0;
-                    while (current != null)
-                    {
-                        // Logs "<null>" where a level has no DataContext.
-                        var dcType = current.DataContext?.GetType()?.FullName ?? "<null>";
-                        Debug.Log($"[OrderManagementView] Ancestor {depth}: {current.GetType().Name}, DataContext={dcType}");
-                        // Walks parents until none is left or a parent is not a Control.
-                        current = current.Parent as Avalonia.Controls.Control;
-                        depth++;
-                    }
-                }
-                catch (Exception ex)
-                {
-                    Debug.Log($"[OrderManagementView] Debug ancestor traversal failed: {ex.Message}");
-                }
-
-            };
-        }
-
         // Card themes for the order list items
         private void InitializeOrderCardThemes()
         {
@@ -120,8 +69,9 @@ namespace welretec.Views.OrderManagement
                 // The name and registration let the ListBoxItem find its content presenter in the
                 // template.
                 var presenter = new ContentPresenter { Name = "PART_ContentPresenter" };
-                presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
-                presenter.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ContentControl.ContentTemplateProperty));
+                // A TemplateBinding carries Template priority, so it is bound at that priority.
+                presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty), BindingPriority.Template);
+                presenter.Bind(ContentPresenter.ContentTemplateProperty, new TemplateBinding(ContentControl.ContentTemplateProperty), BindingPriority.Template);
                 presenter.SetValue(ContentPresenter.HorizontalContentAlignmentProperty, HorizontalAlignment.Stretch, BindingPriority.Template);
                 presenter.SetValue(ContentPresenter.VerticalContentAlignmentProperty, VerticalAlignment.Center, BindingPriority.Template);
                 scope.Register("PART_ContentPresenter", presenter);
@@ -162,7 +112,8 @@ namespace welretec.Views.OrderManagement
         {
             // The view is not yet in the tree while the constructor runs, so application-level
             // resources are searched too. Yields null if neither has the key.
-            return this.FindResource(key) ?? Application.Current?.FindResource(key);
+            if (this.TryFindResource(key, out var value)) return value;
+            return Application.Current != null && Application.Current.TryFindResource(key, out value) ? value : null;
         }
     }
 }

@@ -31,7 +31,7 @@ public partial class OrderManagementView : UserControl
         };
         infoPanel.Children.Add(titleRow);
         titleRow.Children.Add(CreateBoundText("Title", null, 18, FontWeight.Bold, "Gray800Brush"));
-        titleRow.Children.Add(CreateBoundText("Subtitle", null, 17, FontWeight.Normal, "Gray600Brush"));
+        titleRow.Children.Add(CreateBoundText("TimeAgo", null, 17, FontWeight.Normal, "Gray600Brush"));
 
         StackPanel summaryRow = new StackPanel
         {
@@ -40,7 +40,7 @@ public partial class OrderManagementView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         infoPanel.Children.Add(summaryRow);
-        summaryRow.Children.Add(CreateBoundText("ItemCount", "{0}개", 18, FontWeight.Bold, "Gray800Brush"));
+        summaryRow.Children.Add(CreateBoundText("TotalQuantity", "{0}개", 18, FontWeight.Bold, "Gray800Brush"));
         summaryRow.Children.Add(new Ellipse
         {
             Width = 4,
@@ -50,7 +50,7 @@ public partial class OrderManagementView : UserControl
         });
         // N0 groups thousands and drops decimals, so 12500 shows as "12,500원" under a
         // comma-grouping culture.
-        summaryRow.Children.Add(CreateBoundText("TotalPrice", "{0:N0}원", 18, FontWeight.Normal, "Gray800Brush"));
+        summaryRow.Children.Add(CreateBoundText("MenuDiscountedTotal", "{0:N0}원", 18, FontWeight.Normal, "Gray800Brush"));
 
         // A Panel stacks its children in the same area, so the divider, label and dot overlap
         // within these 81 px.
@@ -93,7 +93,7 @@ public partial class OrderManagementView : UserControl
         return grid;
     }
 
-    private TextBlock CreateBoundText(string path, string stringFormat, double fontSize, FontWeight fontWeight, string brushKey)
+    private TextBlock CreateBoundText(string path, string? stringFormat, double fontSize, FontWeight fontWeight, string brushKey)
     {
         TextBlock textBlock = new TextBlock
         {
@@ -122,11 +122,5 @@ public partial class OrderManagementView : UserControl
             Foreground = FindBrush("Gray800Brush"),
             HorizontalAlignment = HorizontalAlignment.Center
         };
-    }
-
-    private IBrush FindBrush(string key)
-    {
-        // A missing key or a non-brush resource yields null.
-        return this.FindResource(key) as IBrush;
     }
 }

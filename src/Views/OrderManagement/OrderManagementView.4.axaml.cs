@@ -3,20 +3,12 @@ using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using Avalonia.Styling;
-using welretec.ViewModels;
 
 namespace welretec.Views.OrderManagement;
 
 public partial class OrderManagementView : UserControl
 {
-    public OrderManagementView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// All bindings are relative paths resolved against the row's inherited DataContext, which must
     /// expose the seven properties bound below.
@@ -47,12 +39,12 @@ public partial class OrderManagementView : UserControl
         };
         infoPanel.Children.Add(headerPanel);
 
-        var titleText = CreateBoundText("OrderTitle", 18, "Gray800Brush");
+        var titleText = CreateBoundText("Title", 18, "Gray800Brush");
         titleText.FontWeight = FontWeight.Bold;
         titleText.VerticalAlignment = VerticalAlignment.Center;
         headerPanel.Children.Add(titleText);
 
-        var timeText = CreateBoundText("OrderTimeText", 17, "Gray600Brush");
+        var timeText = CreateBoundText("TimeAgo", 17, "Gray600Brush");
         timeText.VerticalAlignment = VerticalAlignment.Center;
         headerPanel.Children.Add(timeText);
 
@@ -64,7 +56,7 @@ public partial class OrderManagementView : UserControl
         };
         infoPanel.Children.Add(summaryPanel);
 
-        var itemCountText = CreateBoundText("ItemCount", 18, "Gray800Brush", "{0}개");
+        var itemCountText = CreateBoundText("TotalQuantity", 18, "Gray800Brush", "{0}개");
         itemCountText.FontWeight = FontWeight.Bold;
         itemCountText.VerticalAlignment = VerticalAlignment.Center;
         summaryPanel.Children.Add(itemCountText);
@@ -80,7 +72,7 @@ public partial class OrderManagementView : UserControl
 
         // N0 adds group separators and drops decimals under the current culture, e.g. 12500
         // becomes "12,500원".
-        var totalAmountText = CreateBoundText("TotalAmount", 18, "Gray800Brush", "{0:N0}원");
+        var totalAmountText = CreateBoundText("MenuDiscountedTotal", 18, "Gray800Brush", "{0:N0}원");
         totalAmountText.VerticalAlignment = VerticalAlignment.Center;
         summaryPanel.Children.Add(totalAmountText);
 
@@ -107,22 +99,22 @@ public partial class OrderManagementView : UserControl
         };
         statusArea.Children.Add(statusPanel);
 
-        var statusLabelText = CreateBoundText("StatusLabel", 14, "Gray800Brush");
+        var statusLabelText = CreateBoundText("TimeLabel", 14, "Gray800Brush");
         statusLabelText.HorizontalAlignment = HorizontalAlignment.Center;
         statusPanel.Children.Add(statusLabelText);
 
-        var statusValueText = CreateBoundText("StatusValue", 20, "Gray900Brush");
+        var statusValueText = CreateBoundText("RemainingTimeText", 20, "Gray900Brush");
         statusValueText.FontWeight = FontWeight.Bold;
         statusValueText.HorizontalAlignment = HorizontalAlignment.Center;
         // Two text blocks show the same value and differ only in brush; the "!" negation keeps
-        // exactly one visible, so IsHighlighted switches the colour without rebinding Foreground.
-        statusValueText.Bind(Visual.IsVisibleProperty, new Binding("!IsHighlighted"));
+        // exactly one visible, so IsOverdue switches the colour without rebinding Foreground.
+        statusValueText.Bind(Visual.IsVisibleProperty, new Binding("!IsOverdue"));
         statusPanel.Children.Add(statusValueText);
 
-        var highlightedValueText = CreateBoundText("StatusValue", 20, "Carrot500Brush");
+        var highlightedValueText = CreateBoundText("RemainingTimeText", 20, "Carrot500Brush");
         highlightedValueText.FontWeight = FontWeight.Bold;
         highlightedValueText.HorizontalAlignment = HorizontalAlignment.Center;
-        highlightedValueText.Bind(Visual.IsVisibleProperty, new Binding("IsHighlighted"));
+        highlightedValueText.Bind(Visual.IsVisibleProperty, new Binding("IsOverdue"));
         statusPanel.Children.Add(highlightedValueText);
 
         return root;

@@ -1,14 +1,8 @@
-using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using CommunityToolkit.Mvvm.ComponentModel;
-using CommunityToolkit.Mvvm.Input;
-using welretec.Services;
-using welretec.ViewModels;
 
 namespace welretec.Views.OrderManagement;
 
@@ -17,11 +11,6 @@ namespace welretec.Views.OrderManagement;
 /// </summary>
 public partial class OrderManagementView : UserControl
 {
-    private void InitializeComponent()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Returns null when the key is missing or the resource is not a brush.
     /// </summary>
@@ -47,7 +36,7 @@ public partial class OrderManagementView : UserControl
 
         var title = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("OrderNumberText"),
+            [!TextBlock.TextProperty] = new Binding("OrderNumber"),
         };
         title.Classes.Add("t7Bold");
         // A local Foreground outranks any Foreground set by the t7Bold class style.
@@ -56,7 +45,7 @@ public partial class OrderManagementView : UserControl
 
         var subtitle = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("OrderTimeText"),
+            [!TextBlock.TextProperty] = new Binding("OrderedAtText"),
             FontSize = 17,
             Foreground = FindBrush("Gray700Brush"),
             VerticalAlignment = VerticalAlignment.Center,
@@ -83,7 +72,7 @@ public partial class OrderManagementView : UserControl
 
         var primary = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("AddressText"),
+            [!TextBlock.TextProperty] = new Binding("Title"),
         };
         primary.Classes.Add("t6Bold");
         primary.Foreground = FindBrush("Gray900Brush");
@@ -91,7 +80,7 @@ public partial class OrderManagementView : UserControl
 
         var detail = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("MenuSummaryText"),
+            [!TextBlock.TextProperty] = new Binding("MenuSummary"),
         };
         detail.Classes.Add("t4Regular");
         detail.Foreground = FindBrush("Gray900Brush");

@@ -3,26 +3,15 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Layout;
-using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 
 namespace welretec.Views.OrderManagement
 {
     public partial class OrderManagementView : UserControl
     {
-        public OrderManagementView()
-        {
-            InitializeComponent();
-        }
-
-        private void InitializeComponent()
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
         /// <summary>
         /// Every binding here resolves against the row's inherited DataContext, so the item must
-        /// expose Title, Subtitle, HasSubtitle, HasBadge, BadgeText and ValueText.
+        /// expose Label, SubLabel, HasSubLabel, HasBadge, BadgeText and AmountText (DiscountLine).
         /// </summary>
         private Control BuildSummaryRow()
         {
@@ -44,8 +33,8 @@ namespace welretec.Views.OrderManagement
                 VerticalAlignment = VerticalAlignment.Center,
                 Foreground = this.FindResource("Gray700Brush") as IBrush
             };
-            // A Title of "Soup" shows as "- Soup".
-            titleText.Bind(TextBlock.TextProperty, new Binding("Title") { StringFormat = "- {0}" });
+            // A Label of "Soup" shows as "- Soup".
+            titleText.Bind(TextBlock.TextProperty, new Binding("Label") { StringFormat = "- {0}" });
             leftPanel.Children.Add(titleText);
 
             var subtitleText = new TextBlock
@@ -55,9 +44,9 @@ namespace welretec.Views.OrderManagement
                 VerticalAlignment = VerticalAlignment.Center,
                 Foreground = this.FindResource("Gray700Brush") as IBrush
             };
-            subtitleText.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+            subtitleText.Bind(TextBlock.TextProperty, new Binding("SubLabel"));
             // A hidden subtitle takes no layout space, so its 4-pixel left margin leaves no gap.
-            subtitleText.Bind(Visual.IsVisibleProperty, new Binding("HasSubtitle"));
+            subtitleText.Bind(Visual.IsVisibleProperty, new Binding("HasSubLabel"));
             leftPanel.Children.Add(subtitleText);
 
             var badge = new Border
@@ -89,7 +78,7 @@ namespace welretec.Views.OrderManagement
                 HorizontalAlignment = HorizontalAlignment.Right
             };
             Grid.SetColumn(valueText, 1);
-            valueText.Bind(TextBlock.TextProperty, new Binding("ValueText"));
+            valueText.Bind(TextBlock.TextProperty, new Binding("AmountText"));
             grid.Children.Add(valueText);
 
             return grid;

@@ -2,13 +2,17 @@ using System;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
+using Avalonia.Threading;
 using Avalonia.VisualTree;
+using welretec.Models;
 using welretec.ViewModels.OrderManagement;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace welretec.Views.OrderManagement
 {
@@ -26,7 +30,23 @@ namespace welretec.Views.OrderManagement
 
         public OrderManagementView()
         {
+            // The card themes go into Resources before the XAML that refers to them is loaded.
+            InitializeOrderCardThemes();
             InitializeComponent();
+
+            // The list, discount-line and calendar templates are built in code (.3-.5, .7, .8).
+            NewOrdersList.ItemTemplate = new FuncDataTemplate<Order>((_, _) => BuildOrderSummaryHeader());
+            InProgressList.ItemTemplate = new FuncDataTemplate<Order>((_, _) => BuildOrderSummaryRow());
+            FinishedListBox.ItemTemplate = new FuncDataTemplate<Order>((_, _) => BuildOrderSummary());
+            DiscountLinesControl.ItemTemplate = new FuncDataTemplate<DiscountLine>((_, _) => BuildSummaryRow());
+            CalendarDaysControl.ItemsPanel = new FuncTemplate<Panel?>(BuildSevenColumnPanel);
+            CalendarDaysControl.ItemTemplate = new FuncDataTemplate<CalendarDay>((_, _) => BuildCalendarDay());
+
+            // A reload empties and refills the ongoing lists, which drops their selection, and the
+            // one-way binding does not push the unchanged SelectedOrder again, so it is put back
+            // once the refill is done.
+            NewOrdersList.Items.CollectionChanged += (_, _) => Dispatcher.UIThread.Post(() => RestoreSelection(NewOrdersList));
+            InProgressList.Items.CollectionChanged += (_, _) => Dispatcher.UIThread.Post(() => RestoreSelection(InProgressList));
 
             // 상세 ScrollViewer 변경 → 화살표 자동 갱신
             if (OrderDetailScrollViewer != null)
@@ -171,12 +191,20 @@ namespace welretec.Views.OrderManagement
             // A selection change with nothing added, such as a pure deselection, leaves the
             // ViewModel's selected order as it was.
             if (e.AddedItems.Count == 0) return;
-            if (e.AddedItems[0] is not welretec.Models.Order order) return;
+            if (e.AddedItems[0] is not Order order) return;
             if (DataContext is not OrderManagementViewModel vm) return;
             // Assigns only when a different instance is picked, so re-selecting the current order
             // does not set it again.
             if (!ReferenceEquals(vm.SelectedOrder, order))
                 vm.SelectedOrder = order;
+        }
+
+        private void RestoreSelection(ListBox list)
+        {
+            if (list.SelectedItem == null
+                && DataContext is OrderManagementViewModel { SelectedOrder: { } order }
+                && list.Items.Contains(order))
+                list.SetCurrentValue(SelectingItemsControl.SelectedItemProperty, order);
         }
 
         // 화살표 버튼 - ScrollStepPx 만큼 위/아래로 스크롤
@@ -226,7 +254,7 @@ namespace welretec.Views.OrderManagement
         {
             // Acts only when the pressed cell's DataContext is a CalendarDay.
             if (sender is Grid cell
-                && cell.DataContext is welretec.Models.CalendarDay day
+                && cell.DataContext is CalendarDay day
                 && DataContext is OrderManagementViewModel vm)
             {
                 vm.SelectCalendarDay(day);

@@ -158,7 +158,7 @@ namespace welretec.Views.Home
                 Child = kycContent,
             };
             DockPanel.SetDock(kycBanner, Dock.Bottom);
-            // The banner shows whenever KycNotice is non-null. Its wording is fixed here and does
+            // The banner shows whenever KycRemainingDays is non-null. Its wording is fixed here and does
             // not come from the notice value.
             kycBanner.Bind(Visual.IsVisibleProperty, new Binding("OperationStatus.KycRemainingDays") { Converter = ObjectConverters.IsNotNull });
             ordersPanel.Children.Add(kycBanner);

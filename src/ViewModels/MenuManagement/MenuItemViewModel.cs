@@ -45,6 +45,9 @@ namespace welretec.ViewModels.MenuManagement
         public bool IsSoldOut => Status == MenuStatus.SoldOut;
         public bool IsClose => Status == MenuStatus.Close;
 
+        /// <summary>The row's status chips share this radio group; unique per row.</summary>
+        public string StatusGroupName => "menuStatus-" + Id;
+
         partial void OnStatusChanged(MenuStatus value)
         {
             // The Is* flags are computed from Status, so their change must be raised here.
@@ -68,7 +71,7 @@ namespace welretec.ViewModels.MenuManagement
             get
             {
                 if (!HasValidDiscount) return "";
-                // For example, 1500 off 6000 shows 25%, and a Percent value of 0.15 shows 15%.
+                // For example, 1500 off 6000 shows 25%, and a Rate value of 0.15 shows 15%.
                 int percent = Discount!.DiscountMethod != DiscountMethod.Rate
                     ? (int)Math.Round(Discount.DiscountValue / Price * 100)
                     : (int)Math.Round(Discount.DiscountValue * 100);
@@ -105,7 +108,7 @@ namespace welretec.ViewModels.MenuManagement
         {
             if (Discount == null) return Price;
 
-            //   - Percent: Math.round((price - price * discountValue) / 10) * 10 (10원 단위 반올림)
+            //   - Rate: Math.round((price - price * discountValue) / 10) * 10 (10원 단위 반올림)
             //   - 그 외:   price - discountValue (절대 값 차감)
             var discounted = Discount.DiscountMethod == DiscountMethod.Rate
                 ? (int)(Math.Round((Price - Price * Discount.DiscountValue) / 10) * 10)

@@ -124,7 +124,7 @@ namespace welretec.Views.MenuManagement
                             AncestorType = typeof(UserControl)
                         }
                     });
-                    radioButton.Bind(Button.CommandParameterProperty, new Binding("IsCategory"));
+                    radioButton.Bind(Button.CommandParameterProperty, new Binding("Id"));
                     return radioButton;
                 });
             }

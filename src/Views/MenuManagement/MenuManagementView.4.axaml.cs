@@ -13,11 +13,6 @@ namespace welretec.Views.MenuManagement;
 
 public partial class MenuManagementView : UserControl
 {
-    public MenuManagementView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Returns null when there is no running application, the key is missing or the resource is not
     /// a brush. The property then keeps its default.
@@ -46,10 +41,10 @@ public partial class MenuManagementView : UserControl
             Stretch = Stretch.UniformToFill
         };
         Grid.SetColumn(thumbnail, 0);
-        // Hides the image when Thumbnail is null, so the Auto column collapses instead of leaving
+        // Hides the image when ImageSource is null, so the Auto column collapses instead of leaving
         // a 58px gap.
-        thumbnail.Bind(Visual.IsVisibleProperty, new Binding("Thumbnail") { Converter = ObjectConverters.IsNotNull });
-        thumbnail.Bind(Image.SourceProperty, new Binding("Thumbnail"));
+        thumbnail.Bind(Visual.IsVisibleProperty, new Binding("ImageSource") { Converter = ObjectConverters.IsNotNull });
+        thumbnail.Bind(Image.SourceProperty, new Binding("ImageSource"));
         grid.Children.Add(thumbnail);
 
         var name = new TextBlock
@@ -74,13 +69,13 @@ public partial class MenuManagementView : UserControl
         grid.Children.Add(pricePanel);
 
         var discountPanel = new StackPanel();
-        // This panel and the plain price below must stay mutually exclusive. "!HasDiscount" is the
-        // negated binding of the same flag.
-        discountPanel.Bind(Visual.IsVisibleProperty, new Binding("HasDiscount"));
+        // This panel and the plain price below must stay mutually exclusive. "!HasValidDiscount" is
+        // the negated binding of the same flag.
+        discountPanel.Bind(Visual.IsVisibleProperty, new Binding("HasValidDiscount"));
         pricePanel.Children.Add(discountPanel);
 
         var discountRate = new Run { Foreground = FindBrush("Carrot500Brush") };
-        discountRate.Bind(Run.TextProperty, new Binding("DiscountRateText"));
+        discountRate.Bind(Run.TextProperty, new Binding("DiscountPercentText"));
         var discountedPrice = new Run { Foreground = FindBrush("Gray900Brush") };
         discountedPrice.Bind(Run.TextProperty, new Binding("DiscountedPriceText"));
 
@@ -116,14 +111,14 @@ public partial class MenuManagementView : UserControl
             Foreground = FindBrush("Gray900Brush"),
             HorizontalAlignment = HorizontalAlignment.Right
         };
-        price.Bind(Visual.IsVisibleProperty, new Binding("!HasDiscount"));
+        price.Bind(Visual.IsVisibleProperty, new Binding("!HasValidDiscount"));
         price.Bind(TextBlock.TextProperty, new Binding("PriceText"));
         pricePanel.Children.Add(price);
 
         var statusChips = new StackPanel { Orientation = Orientation.Horizontal };
         statusChips.Children.Add(CreateStatusChip("판매중", "IsOpen", "Open"));
         statusChips.Children.Add(CreateStatusChip("품절", "IsSoldOut", "SoldOut"));
-        statusChips.Children.Add(CreateStatusChip("메뉴숨김", "IsClosed", "Close"));
+        statusChips.Children.Add(CreateStatusChip("메뉴숨김", "IsClose", "Close"));
 
         var statusBorder = new Border
         {

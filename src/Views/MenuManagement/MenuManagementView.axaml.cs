@@ -5,6 +5,7 @@ using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media;
@@ -17,7 +18,7 @@ namespace welretec.Views.MenuManagement
     {
         private const double PageRatio = 0.8;
         private const double WheelStepPx = 100;
-        private const double EdgePadPx = 72;
+        public const double EdgePadPx = 72;
         private const double Tolerance = 0.5;
         private const double MenuScrollStepPx = 200;
 
@@ -30,6 +31,7 @@ namespace welretec.Views.MenuManagement
         public MenuManagementView()
         {
             InitializeComponent();
+            MenuItemsControl.ItemTemplate = new FuncDataTemplate<MenuItemViewModel>((_, _) => BuildMenuItemRow());
 
             if (CategoryScrollViewer is not null)
             {

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace welretec.Views.MenuManagement;
-
-public partial class MenuManagementView : UserControl
-{
-}

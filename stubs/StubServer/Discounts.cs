@@ -89,7 +89,7 @@ public static class Discounts
         Store StoreOf(long accountId) => stores.GetOrAdd(accountId, id => new Store(new SeedDiscountStore(id)));
 
         IResult Scoped(HttpRequest req, Func<Store, IResult> handle) =>
-            Menus.ForStore(state, req, accountId =>
+            state.ForStore(req, accountId =>
             {
                 var store = StoreOf(accountId);
                 lock (store) return handle(store);

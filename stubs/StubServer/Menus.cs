@@ -48,7 +48,7 @@ public static class Menus
         var menus = seed.SelectMany(c => (c.Menus ?? []).Select(m => (c.AccountId, CategoryId: c.Id, Menu: m))).ToList();
         int failNext = 0;
 
-        IResult Scoped(HttpRequest req, Func<long, IResult> handle) => ForStore(state, req, handle);
+        IResult Scoped(HttpRequest req, Func<long, IResult> handle) => state.ForStore(req, handle);
 
         // The image URL is built from the request's own scheme and host, so it works on any port.
         StubMenuItem Out(HttpRequest req, string categoryId, SeedMenu m) => new(m.Id, m.Name, m.Price,
@@ -122,21 +122,6 @@ public static class Menus
 
         // The menu pictures: any name gets the same blank PNG.
         app.MapGet("/stub/images/{name}.png", (string name) => Results.Bytes(BlankPng, "image/png"));
-    }
-
-    /// <summary>Runs <paramref name="handle"/> with the store (business account) named by the Account-Id header, as
-    /// Orders.cs does: 401 without a valid business user token, 400 without the header, 403 when the store is not
-    /// one of the user's.</summary>
-    internal static IResult ForStore(StubState state, HttpRequest req, Func<long, IResult> handle)
-    {
-        var user = state.RequireBusinessUser(req);
-        if (user == null)
-            return StubState.Unauthorized();
-        if (!long.TryParse(req.Headers["Account-Id"], out var accountId))
-            return StubState.Error(400, 40000, "Account-Id header required");
-        return user.AccountIds.Contains(accountId)
-            ? handle(accountId)
-            : StubState.Error(403, 40300, "business account not linked to this business user");
     }
 
     /// <summary>The JSON body whatever its content type; null when absent or not that shape.</summary>

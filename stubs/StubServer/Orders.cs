@@ -23,17 +23,7 @@ public static class Orders
         var api = app.MapGroup(Base);
 
         // Every merchant route needs the business user's token and an Account-Id header naming one of their stores.
-        IResult Scoped(HttpRequest req, Func<long, IResult> handle)
-        {
-            var user = state.RequireBusinessUser(req);
-            if (user == null)
-                return StubState.Unauthorized();
-            if (!long.TryParse(req.Headers["Account-Id"], out var accountId))
-                return StubState.Error(400, 40000, "Account-Id header required");
-            return user.AccountIds.Contains(accountId)
-                ? handle(accountId)
-                : StubState.Error(403, 40300, "business account not linked to this business user");
-        }
+        IResult Scoped(HttpRequest req, Func<long, IResult> handle) => state.ForStore(req, handle);
 
         // A status change on one order of that store: 404 unknown, 409 not allowed, else {"data":order}.
         IResult Change(long accountId, string id, Func<StubOrder, string?> check, Func<StubOrder, StubOrder> change)

@@ -37,17 +37,7 @@ public static class Store
         var api = app.MapGroup(Base);
 
         // Like the orders routes: the business user's token and an Account-Id header naming one of their stores.
-        IResult Scoped(HttpRequest req, Func<long, IResult> handle)
-        {
-            var user = state.RequireBusinessUser(req);
-            if (user == null)
-                return StubState.Unauthorized();
-            if (!long.TryParse(req.Headers["Account-Id"], out var accountId))
-                return StubState.Error(400, 40000, "Account-Id header required");
-            return user.AccountIds.Contains(accountId)
-                ? handle(accountId)
-                : StubState.Error(403, 40300, "business account not linked to this business user");
-        }
+        IResult Scoped(HttpRequest req, Func<long, IResult> handle) => state.ForStore(req, handle);
 
         // A transition: 409 when refused, else {"data":operationInfo}; a real change is pushed on the socket.
         IResult Change(long accountId, Func<StubOperationInfo, (StubOperationInfo? Next, string? Conflict)> transition)

@@ -72,6 +72,21 @@ public sealed class StubState
             ? BusinessUsers.FirstOrDefault(u => u.Id == id)
             : null;
 
+    /// <summary>Runs <paramref name="handle"/> with the store (business account) named by the Account-Id header:
+    /// 401 without a valid business user token, 400 without the header, 403 when the store is not one of the
+    /// user's.</summary>
+    public IResult ForStore(HttpRequest request, Func<long, IResult> handle)
+    {
+        var user = RequireBusinessUser(request);
+        if (user == null)
+            return Unauthorized();
+        if (!long.TryParse(request.Headers["Account-Id"], out var accountId))
+            return Error(400, 40000, "Account-Id header required");
+        return user.AccountIds.Contains(accountId)
+            ? handle(accountId)
+            : Error(403, 40300, "business account not linked to this business user");
+    }
+
     /// <summary>The business platform's error body: {"code":…,"message":…}.</summary>
     public static IResult Error(int status, int code, string message) =>
         Results.Json(new { code, message }, statusCode: status);

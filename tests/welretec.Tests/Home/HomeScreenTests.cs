@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
@@ -7,7 +6,6 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
-using Avalonia.Logging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using welretec.Models;
@@ -230,29 +228,5 @@ public sealed class HomeScreenTests
             if (await condition()) return;
             if (DateTime.UtcNow > deadline) throw new TimeoutException("timed out waiting for " + what);
         }
-    }
-
-    /// <summary>Avalonia's binding errors (warning and up) from controls bound to the given data contexts, as in SessionTests.</summary>
-    private sealed class BindingErrorLog : ILogSink, IDisposable
-    {
-        private readonly ILogSink? _previous = Logger.Sink;
-        private readonly Func<object?, bool> _ours;
-        public readonly ConcurrentQueue<string> Entries = new();
-
-        public BindingErrorLog(Func<object?, bool> ours) => (_ours, Logger.Sink) = (ours, this);
-
-        public bool IsEnabled(LogEventLevel level, string area) =>
-            (area == LogArea.Binding && level >= LogEventLevel.Warning) || _previous?.IsEnabled(level, area) == true;
-
-        public void Log(LogEventLevel level, string area, object? source, string template) => Log(level, area, source, template, []);
-
-        public void Log(LogEventLevel level, string area, object? source, string template, params object?[] values)
-        {
-            if (area == LogArea.Binding && level >= LogEventLevel.Warning && source is StyledElement { DataContext: var dc } && _ours(dc))
-                Entries.Enqueue($"{string.Join(" | ", values)} ({source}, {dc?.GetType().Name})");
-            if (_previous?.IsEnabled(level, area) == true) _previous.Log(level, area, source, template, values);
-        }
-
-        public void Dispose() => Logger.Sink = _previous;
     }
 }

@@ -1,6 +1,8 @@
 // Stand-in for the POS reporting endpoints (telemetry, lifecycle, shutdown, log report) and the update
-// server's update-meta.json. Not the real services: requests are only recorded.
+// server (update-meta.json, and the Velopack feed of the --updates-dir folder). Not the real services:
+// requests are only recorded.
 using System.Text.Json;
+using Microsoft.Extensions.FileProviders;
 
 namespace StubServer;
 
@@ -37,5 +39,15 @@ public static class PosReports
         // AppConfig.UpdateChannelUrl + "/update-meta.json", for either channel folder.
         app.MapGet("/updates/{arch:regex(^x(64|86)$)}/update-meta.json",
             () => Results.Json(state.Section<JsonElement>("updateMeta")));
+
+        // The files of the --updates-dir folder (vpk pack's output) under either channel folder.
+        if (app.Configuration["updates-dir"] is { } updatesDir)
+        {
+            var files = new PhysicalFileProvider(Path.GetFullPath(updatesDir));
+            app.MapGet("/updates/{arch:regex(^x(64|86)$)}/{file}", (string file) =>
+                files.GetFileInfo(file) is { Exists: true, IsDirectory: false, PhysicalPath: { } path }
+                    ? Results.File(path, "application/octet-stream")
+                    : Results.NotFound());
+        }
     }
 }

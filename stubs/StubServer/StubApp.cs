@@ -11,7 +11,8 @@ public static class StubApp
 
     /// <summary>Builds the app with routes mapped and state loaded. Options: --urls (host forced to
     /// 127.0.0.1, default http://127.0.0.1:5080), --seed (path; default seed.json next to the dll),
-    /// --printer-port (the stand-in network printer's port on 127.0.0.1, default 9100; 0 = a free one).</summary>
+    /// --printer-port (the stand-in network printer's port on 127.0.0.1, default 9100; 0 = a free one),
+    /// --updates-dir (a folder whose files are served as the update feed; none when not given).</summary>
     public static WebApplication Create(string[] args)
     {
         var baseDir = Path.GetDirectoryName(typeof(StubApp).Assembly.Location) ?? AppContext.BaseDirectory;

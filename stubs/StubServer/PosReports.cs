@@ -40,10 +40,11 @@ public static class PosReports
         app.MapGet("/updates/{arch:regex(^x(64|86)$)}/update-meta.json",
             () => Results.Json(state.Section<JsonElement>("updateMeta")));
 
-        // The files of the --updates-dir folder (vpk pack's output) under either channel folder.
+        // The files of the --updates-dir folder (vpk pack's output, created if missing) under either
+        // channel folder.
         if (app.Configuration["updates-dir"] is { } updatesDir)
         {
-            var files = new PhysicalFileProvider(Path.GetFullPath(updatesDir));
+            var files = new PhysicalFileProvider(Directory.CreateDirectory(updatesDir).FullName);
             app.MapGet("/updates/{arch:regex(^x(64|86)$)}/{file}", (string file) =>
                 files.GetFileInfo(file) is { Exists: true, IsDirectory: false, PhysicalPath: { } path }
                     ? Results.File(path, "application/octet-stream")

@@ -70,8 +70,8 @@ public class ApiClient
             MaybeNotifyUnauthorized(resp.StatusCode);
             throw new ApiException(path, resp.StatusCode, resp.Body);
         }
-        // An empty success body makes Parse throw a JsonException here. PUT and DELETE substitute
-        // "{}" instead.
+        // An empty success body makes Parse throw a JsonException here. POST, PUT and DELETE
+        // substitute "{}" instead.
         return JsonDocument.Parse(resp.Body);
     }
 
@@ -91,7 +91,7 @@ public class ApiClient
             MaybeNotifyUnauthorized(resp.StatusCode);
             throw new ApiException(path, resp.StatusCode, resp.Body);
         }
-        return JsonDocument.Parse(resp.Body);
+        return string.IsNullOrEmpty(resp.Body) ? JsonDocument.Parse("{}") : JsonDocument.Parse(resp.Body);
     }
 
     public async Task<JsonDocument> PutAsync(string path, string jsonBody)

@@ -96,7 +96,7 @@ public class MenuApiService : IMenuApiService
                 foreach (var item in data.EnumerateArray())
                     yield return item;
             }
-            else if (data.TryGetProperty("items", out var items) && items.ValueKind == JsonValueKind.Array)
+            else if (data.ValueKind == JsonValueKind.Object && data.TryGetProperty("items", out var items) && items.ValueKind == JsonValueKind.Array)
             {
                 foreach (var item in items.EnumerateArray())
                     yield return item;

@@ -19,8 +19,8 @@ public class NoticeApiService : INoticeApiService
         var root = doc.RootElement;
         var result = new NoticePage();
 
-        // Without "data" the caller gets a page with default values and no items.
-        if (!root.TryGetProperty("data", out var data))
+        // Without a "data" object the caller gets a page with default values and no items.
+        if (!root.TryGetProperty("data", out var data) || data.ValueKind != JsonValueKind.Object)
             return result;
 
         // TotalCount comes from the server, not from the number of items on this page.

@@ -57,7 +57,7 @@ public class OrderApiService : IOrderApiService
             // shape yields an empty list.
             if (dataEl.ValueKind == JsonValueKind.Array)
                 items = dataEl;
-            else if (dataEl.TryGetProperty("items", out var itemsEl) && itemsEl.ValueKind == JsonValueKind.Array)
+            else if (dataEl.ValueKind == JsonValueKind.Object && dataEl.TryGetProperty("items", out var itemsEl) && itemsEl.ValueKind == JsonValueKind.Array)
                 items = itemsEl;
             else
                 return orders;

@@ -449,6 +449,7 @@ public class OidcAuthService
         {
             ["token"] = token,
             ["token_type_hint"] = "refresh_token",
+            ["client_id"] = AppConfig.OidcClientId,
         };
 
         try

@@ -422,6 +422,7 @@ public static class RawHttpsClient
 
     /// <summary>
     /// Returns true if the chain, followed from the leaf, reaches a certificate signed by one of the trustedRoots.
+    /// Every certificate that signs the one before it must be a CA (basic constraints) and valid now.
     /// Used by ObnelorTlsAuth to check the server certificate chain.
     /// </summary>
     internal static bool VerifyChainAgainstRoots(
@@ -433,6 +434,7 @@ public static class RawHttpsClient
             foreach (var root in trustedRoots)
                 try { chain[i].Verify(root.GetPublicKey()); return true; } catch { }
             if (i + 1 >= chain.Count) break;
+            if (chain[i + 1].GetBasicConstraints() < 0 || !chain[i + 1].IsValidNow) return false;
             try { chain[i].Verify(chain[i + 1].GetPublicKey()); } catch { return false; }
         }
         return false;

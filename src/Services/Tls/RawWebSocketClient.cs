@@ -13,7 +13,7 @@ namespace welretec.Services.Tls;
 public class RawWebSocketClient : IDisposable
 {
     private TcpClient? _tcp;
-    private global::Org.BouncyCastle.Crypto.Tls.TlsClientProtocol? _tls;
+    private BufferedTlsClientProtocol? _tls;
     private Stream? _stream;
     private bool _open;
     private NetworkStream? _tcpStream;
@@ -62,7 +62,7 @@ public class RawWebSocketClient : IDisposable
         {
             // The bundled root is the only trust anchor handed to the handshake client.
             var tlsClient = new RawHttpsClient.ObnelorTlsClient(host, new[] { AmazonRootCA1 });
-            _tls = new global::Org.BouncyCastle.Crypto.Tls.TlsClientProtocol(_tcpStream, new SecureRandom());
+            _tls = new BufferedTlsClientProtocol(_tcpStream, new SecureRandom());
             // Blocking call; the whole TLS handshake runs on the calling thread before the upgrade
             // request is written.
             _tls.Connect(tlsClient);
@@ -120,6 +120,7 @@ public class RawWebSocketClient : IDisposable
         if (!_open || _stream == null || _tcpStream == null) return null;
 
         var lastHeartbeat = DateTime.UtcNow;
+        using var fragments = new MemoryStream();
 
         while (true)
         {
@@ -127,15 +128,25 @@ public class RawWebSocketClient : IDisposable
             if (!_open) return null;
 
             // Polls the socket instead of blocking in Read, so the idle branch can send
-            // heartbeats. The 100 ms delay below sets the polling granularity.
-            if (_tcpStream.DataAvailable)
+            // heartbeats. The 100 ms delay below sets the polling granularity. Frames that came in
+            // one TLS record with an earlier one wait already decrypted in the TLS layer.
+            if (_tcpStream.DataAvailable || _tls?.HasBufferedData == true)
             {
-                var (opcode, data) = await ReadFrameAsync();
+                var (opcode, data, fin) = await ReadFrameAsync();
+                // A fragmented message: its first frame (FIN clear) and the continuation frames
+                // (0x0) are gathered until the one with FIN set, then returned whole.
+                if (opcode == 0x0 || (opcode is 0x1 or 0x2 && !fin))
+                {
+                    fragments.Write(data);
+                    if (!fin) continue;
+                    data = fragments.ToArray();
+                    fragments.SetLength(0);
+                    opcode = 0x1;
+                }
                 switch (opcode)
                 {
                     // Text and binary frames are both returned as UTF-8 strings. Opcodes not
-                    // listed here, including continuation 0x0, are dropped and the loop keeps
-                    // reading.
+                    // listed here are dropped and the loop keeps reading.
                     case 0x1: return System.Text.Encoding.UTF8.GetString(data);
                     case 0x2: return System.Text.Encoding.UTF8.GetString(data);
                     case 0x8:
@@ -252,15 +263,16 @@ public class RawWebSocketClient : IDisposable
     }
 
     /// <summary>
-    /// The FIN bit is not inspected. A mask is applied only if the server sets it.
+    /// Returns the FIN bit with the frame. A mask is applied only if the server sets it.
     /// </summary>
-    private async Task<(int opcode, byte[] payload)> ReadFrameAsync()
+    private async Task<(int opcode, byte[] payload, bool fin)> ReadFrameAsync()
     {
         if (_stream == null) throw new InvalidOperationException("Not connected");
 
         var header = new byte[2];
         await ReadExactAsync(_stream, header, 0, 2);
 
+        bool fin = (header[0] & 0x80) != 0;
         int opcode = header[0] & 0x0F;
         bool isMasked = (header[1] & 0x80) != 0;
         long payloadLen = header[1] & 0x7F;
@@ -298,7 +310,7 @@ public class RawWebSocketClient : IDisposable
         if (isMasked && mask != null)
             for (int i = 0; i < payload.Length; i++) payload[i] ^= mask[i % 4];
 
-        return (opcode, payload);
+        return (opcode, payload, fin);
     }
 
     /// <summary>
@@ -335,6 +347,16 @@ public class RawWebSocketClient : IDisposable
             prev = b;
         }
         return Task.FromResult(sb.ToString());
+    }
+
+    /// <summary>
+    /// A TLS client protocol that tells whether it holds decrypted application data not yet read.
+    /// </summary>
+    private sealed class BufferedTlsClientProtocol : global::Org.BouncyCastle.Crypto.Tls.TlsClientProtocol
+    {
+        public BufferedTlsClientProtocol(Stream stream, SecureRandom random) : base(stream, random) { }
+
+        public bool HasBufferedData => ApplicationDataAvailable() > 0;
     }
 
     /// <summary>

@@ -232,10 +232,10 @@ public class SocketClient : IDisposable
 
     private async Task NativeReceiveLoop()
     {
-        // One message can span several receives. Chunks are gathered until EndOfMessage before
-        // parsing.
+        // One message can span several receives. Its bytes are gathered until EndOfMessage and
+        // decoded whole, so a character split between receives stays intact.
         var buffer = new byte[8192];
-        var sb = new StringBuilder();
+        using var message = new MemoryStream();
 
         while (_nativeWs?.State == WebSocketState.Open && !(_cts?.IsCancellationRequested ?? true))
         {
@@ -252,12 +252,12 @@ public class SocketClient : IDisposable
                 return;
             }
 
-            sb.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+            message.Write(buffer, 0, result.Count);
 
             if (result.EndOfMessage)
             {
-                ProcessMessage(sb.ToString());
-                sb.Clear();
+                ProcessMessage(Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length));
+                message.SetLength(0);
             }
         }
     }

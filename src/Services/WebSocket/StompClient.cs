@@ -23,6 +23,8 @@ public class StompClient : IDisposable
     private CancellationTokenSource? _cts;
     private int _subscriptionId;
     private Timer? _heartbeatTimer;
+    // ClientWebSocket allows one SendAsync at a time; heart-beats come from a timer thread.
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
 
     public event Action? OnConnected;
     public event Action<string, string, string>? OnMessage; // subscriptionId, destination, body
@@ -149,7 +151,9 @@ public class StompClient : IDisposable
         {
             if (_nativeWs?.State != WebSocketState.Open) return;
             var bytes = Encoding.UTF8.GetBytes(data);
-            await _nativeWs.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, _cts?.Token ?? CancellationToken.None);
+            await _sendLock.WaitAsync();
+            try { await _nativeWs.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, _cts?.Token ?? CancellationToken.None); }
+            finally { _sendLock.Release(); }
         }
         else
         {
@@ -188,8 +192,10 @@ public class StompClient : IDisposable
 
     private async Task NativeReceiveLoop()
     {
+        // A message's bytes are gathered until EndOfMessage and decoded whole, so a character
+        // split between receives stays intact.
         var buffer = new byte[8192];
-        var sb = new StringBuilder();
+        using var message = new MemoryStream();
 
         while (_nativeWs?.State == WebSocketState.Open && !(_cts?.IsCancellationRequested ?? true))
         {
@@ -199,12 +205,12 @@ public class StompClient : IDisposable
             if (result.MessageType == WebSocketMessageType.Close)
                 return;
 
-            sb.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+            message.Write(buffer, 0, result.Count);
 
             if (result.EndOfMessage)
             {
-                ProcessFrame(sb.ToString());
-                sb.Clear();
+                ProcessFrame(Encoding.UTF8.GetString(message.GetBuffer(), 0, (int)message.Length));
+                message.SetLength(0);
             }
         }
     }

@@ -54,6 +54,28 @@ public class OrderEventsTests
     }
 
     [Fact]
+    public async Task A_long_Korean_order_arrives_whole()
+    {
+        var account = await OrderStand.AccountAsync(_server);
+        using var link = new OrderEventService();
+        var titles = new ConcurrentQueue<string>();
+        link.NewOrder += (_, e) => titles.Enqueue(e.Data!.Value.GetProperty("order").GetProperty("title").GetString()!);
+        await link.ConnectAsync(account);
+
+        // Each message spans 8 KB receives; one of the three shifts puts a character across the edge.
+        var sent = Enumerable.Range(0, 3).Select(k => new string('x', k) + new string('가', 3000)).ToArray();
+        foreach (var title in sent)
+            await OrderStand.PostAsync(_server, "/stub/orders", new
+            {
+                accountId = OrderStand.StoreId, status = "PAYMENT_COMPLETED", title,
+                items = new[] { new { name = "아메리카노", price = 4500, quantity = 1 } },
+            });
+        await OrderStand.Until(() => titles.Count == 3, "three newOrder events");
+        Assert.Equal(sent, titles.ToArray());
+        await link.DisconnectAsync();
+    }
+
+    [Fact]
     public async Task A_refused_account_raises_Unauthorized_and_is_not_retried()
     {
         var account = await OrderStand.AccountAsync(_server);

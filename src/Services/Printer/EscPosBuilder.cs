@@ -181,9 +181,11 @@ namespace welretec.Services.Printer
                 {
                     // Splits by display width. A wide character that crosses the budget moves
                     // whole to the next row. Example with budget 5: "가나다" prints "가나" (width 4),
-                    // and "다" carries over.
-                    leftover = TextSubstring(text, budget);
-                    text = TextSubstring(text, 0, budget);
+                    // and "다" carries over. A first character wider than the budget prints whole,
+                    // so every pass makes progress.
+                    int cut = Math.Max(budget, IsWide(text[0]) ? 2 : 1);
+                    leftover = TextSubstring(text, cut);
+                    text = TextSubstring(text, 0, cut);
                     textWidth = DisplayWidth(text);
                 }
 
@@ -195,7 +197,7 @@ namespace welretec.Services.Printer
                         AppendSpaces(pad);
                         EmitColText(text, col.Bold);
                         int r = budget - textWidth - pad;
-                        if (r > 0) AppendSpaces(r - 1);
+                        if (r > 0) AppendSpaces(r);
                         break;
                     }
                     case TableAlign.Right:

@@ -98,6 +98,25 @@ public class PrintingRulesTests
     }
 
     [Fact]
+    public void Centred_cell_fills_its_whole_budget_so_the_next_cell_keeps_its_column()
+    {
+        var table = new EscPosBuilder(20)
+            .TableRow(EscPosBuilder.Col("1", 0.5, TableAlign.Center), EscPosBuilder.Col("x", 0.5))
+            .Build();
+        Assert.Equal("    1    " + "x        \n", Text(table));
+    }
+
+    [Fact]
+    public void Cell_too_narrow_for_its_first_character_still_prints_one_character_per_row()
+    {
+        // Budgets 1 and 0: "가" is wider than its cell, and nothing fits the second one.
+        var table = new EscPosBuilder(20)
+            .TableRow(EscPosBuilder.Col("가나", 0.1), EscPosBuilder.Col("ab", 0.05))
+            .Build();
+        Assert.Equal("가a\n나b\n", Text(table));
+    }
+
+    [Fact]
     public void Only_a_slot_stored_as_network_may_name_its_printer_by_hostname()
     {
         using var byHostname = PrinterTransportFactory.Create(new PrinterSettings { Type = "network", Name = "kitchen-printer:9100" });

@@ -185,9 +185,9 @@ namespace welretec.Services.Printer
             {
                 0x0500 => "server-error-internal-error",
                 0x0501 => "server-error-operation-not-supported",
-                0x0506 => "server-error-temporary-error",
-                0x0507 => "server-error-not-accepting-jobs",
-                0x0508 => "server-error-busy",
+                0x0505 => "server-error-temporary-error",
+                0x0506 => "server-error-not-accepting-jobs",
+                0x0507 => "server-error-busy",
                 _ => "see RFC 8011 status codes",
             },
             _ when status < 0 => "empty or non-IPP response",

@@ -177,7 +177,7 @@ public static class ReceiptFormatter
 
     // 프린터 테스트 출력. 로고가 있으면 본문 뒤에 별도 장으로 붙는다.
     public static TestPages BuildTestPages(int paperWidthMm = 80) =>
-        BuildTestPages(paperWidthMm, null);
+        BuildTestPages(paperWidthMm, TestLogoImage);
 
     internal static TestPages BuildTestPages(int paperWidthMm, PbmImage? logo)
     {

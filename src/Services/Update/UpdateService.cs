@@ -109,8 +109,9 @@ public class UpdateService : IDisposable
                 // If the process survives past ApplyUpdatesAndRestart, the restart never
                 // happened. NEVER claim "restarting" — the update applies on the NEXT launch.
                 AppLogger.Warn("Update", $"ApplyUpdatesAndRestart returned without restarting ({version}) — will apply on next launch");
-                // This path returns before the session fields are set, so a later no-restart check
-                // of the same version downloads it again.
+                // The version counts as handled, so a later no-restart check of the same version
+                // does not download it again.
+                _handledVersionThisSession = version;
                 return UpdateCycleOutcome.Deferred;
             }
 

@@ -310,6 +310,14 @@ public partial class MainWindowViewModel : ViewModelBase
         IsInitializing = false;
         IsLoggedIn = false;
         AccountItems.Clear();
+        // A failed recovery also ends here, so the account's notifications, polling and auto-print
+        // stop with the session. The next login success sets them up again.
+        _notificationService?.Dispose();
+        _notificationService = null;
+        _orderPollingService?.Dispose();
+        _orderPollingService = null;
+        _eventService.PrintEvent -= OnPrintEvent;
+        _eventService.OrderStatusChange -= OnOrderStatusChangeForPrint;
 
         var login = new LoginViewModel(_oidcAuth, _bizAuth, _storage, Navigation, OnLoginSuccess,
             () => ShowMainWindowAction?.Invoke(), requireInteractiveLogin);
@@ -445,7 +453,7 @@ public partial class MainWindowViewModel : ViewModelBase
         return true;
     }
 
-    /// <summary>파일 저장 실패가 복원된 세션 시작을 막지 않게 한다.</summary>
+    /// <summary>파일 저장 실패가 복원된 세션 시작이나 매장 전환을 막지 않게 한다.</summary>
     private async Task SaveAccountInfoBestEffortAsync(AccountInfo account, string what)
     {
         try
@@ -1096,7 +1104,7 @@ public partial class MainWindowViewModel : ViewModelBase
         await _eventService.DisconnectAsync();
 
         _accountInfo.CurrentBaId = item.Id;
-        await _storage.SaveAsync("account_info", _accountInfo);
+        await SaveAccountInfoBestEffortAsync(_accountInfo, "전환한 매장");
 
         foreach (var ai in AccountItems)
         {

@@ -97,13 +97,14 @@ public partial class HomeViewModel : ViewModelBase, INavigationLeave
     /// <summary>
     /// Events may be raised off the UI thread, so the reload is marshalled there. Each event
     /// triggers one full count request and nothing is coalesced. Discarding the task is tolerable
-    /// because the load catches its own errors.
+    /// because the load catches its own errors. A callback that runs after the screen is left does
+    /// nothing.
     /// </summary>
     private void OnOrderEvent(object? sender, Models.SocketEvent e) =>
-        Dispatcher.UIThread.Post(() => _ = LoadOrderCountAsync());
+        Dispatcher.UIThread.Post(() => { if (!_hasLeft) _ = LoadOrderCountAsync(); });
 
     private void OnOperationEvent(object? sender, Models.SocketEvent e) =>
-        Dispatcher.UIThread.Post(() => OperationStatus.LoadAsync());
+        Dispatcher.UIThread.Post(() => { if (!_hasLeft) OperationStatus.LoadAsync(); });
 
     private void OnSocketConnected(object? sender, EventArgs e) =>
         Dispatcher.UIThread.Post(() =>

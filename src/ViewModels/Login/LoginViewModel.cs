@@ -193,6 +193,9 @@ namespace welretec.ViewModels.Login
                 StatusMessage = "매장 정보 불러오는 중…";
                 var accounts = await _bizAuth.GetBusinessAccountsAsync(signIn.BusinessUserToken);
                 accountCount = accounts.Count;
+                // A cancelled or superseded attempt stops here, before it shows a result or saves
+                // anything.
+                cts.Token.ThrowIfCancellationRequested();
                 var current = BizAccountSelector.SelectPreferred(accounts);
                 if (current == null)
                 {
@@ -238,12 +241,14 @@ namespace welretec.ViewModels.Login
             }
             catch (Exception ex)
             {
-                StatusMessage = null;
                 AppLogger.Error("Login", $"[{step}] 실패 (obnelorUserId={obnelorUserId ?? "?"}, businessUserId={businessUserId?.ToString() ?? "?"})", ex);
                 var failure = LoginFailurePresenter.FromException(ex, step, AppLogger.CurrentLogPath);
                 // The recorded outcome is the blocked reason if one exists, otherwise something
                 // like "error:token".
                 outcome = failure.BlockedReason ?? $"error:{step}";
+                // As in finally, a superseded attempt leaves the messages to the newer attempt.
+                if (!ReferenceEquals(cts, _loginCts)) return;
+                StatusMessage = null;
                 ApplyFailure(failure, obnelorUserId, businessUserId);
             }
             finally

@@ -679,7 +679,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
             foreach (var order in result)
                 FinishedOrders.Add(order);
         }
-        catch { }
+        catch (Exception ex) { ShowStatus("완료 주문 조회 실패: " + ex.Message, true); }
         IsFinishedLoading = false;
     }
 
@@ -710,7 +710,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
             await LoadOngoingOrdersAsync();
             // After the reload, the accepted order is looked up in the in-progress list. If it is
             // missing, the first in-progress order is selected.
-            SelectedOrder = InProgressOrders.FirstOrDefault(o => o.Id == SelectedOrder?.Id)
+            SelectedOrder = InProgressOrders.FirstOrDefault(o => o.Id == acceptedOrder.Id)
                 ?? InProgressOrders.FirstOrDefault();
         }
         catch (Exception ex) { ShowStatus("주문 수락 실패: " + ex.Message, true); }
@@ -817,13 +817,14 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
     private async Task OpenCallDialogAsync()
     {
         if (SelectedOrder == null) return;
+        var order = SelectedOrder;
         IsPhoneDialogOpen = true;
         IsPhoneLoading = true;
         HasPhoneError = false;
         PhoneNumberText = "";
         try
         {
-            var result = await _orderApi.GetCustomerPhoneNumberAsync(SelectedOrder.Id);
+            var result = await _orderApi.GetCustomerPhoneNumberAsync(order.Id);
             IsSafePhoneNumber = result.IsSafeNumber;
             PhoneNumberText = CustomerPhoneNumber.Format(result.PhoneNumber);
         }
@@ -831,7 +832,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
         {
             HasPhoneError = true;
             // 번호를 불러오지 못하면 버튼 자체를 숨겨 재시도 여지를 차단. (COM-985)
-            if (SelectedOrder != null) SelectedOrder.IsPhoneExpired = true;
+            order.IsPhoneExpired = true;
         }
         finally
         {

@@ -10,6 +10,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using welretec.Models;
 using welretec.Services;
+using welretec.Services.Api;
 using welretec.Services.Auth;
 using welretec.ViewModels;
 using welretec.ViewModels.Common;
@@ -18,6 +19,7 @@ using welretec.ViewModels.Login;
 using welretec.Views;
 using welretec.Views.Common;
 using welretec.Views.Login;
+using welretec.Views.Notification;
 
 namespace welretec.Tests.Shell;
 
@@ -165,6 +167,56 @@ public sealed class SessionTests : IDisposable
 
         Assert.False(Assert.IsType<LoginViewModel>(vm.Navigation.CurrentPage).RequiresLoginPrompt);
         Assert.False(vm.IsLoggedIn);
+    }
+
+    [AvaloniaFact]
+    public async Task A_failed_account_recovery_stops_the_stores_order_popups()
+    {
+        var vm = await SignInAsync();
+        // The stand-in forgets the session (business token signed out, refresh token revoked); a REST 401 recovers.
+        var account = vm.CurrentAccountInfo!;
+        await new BizPlatformAuthService().SignOutAsync(account.BusinessUserToken);
+        await new OidcAuthService().RevokeTokenAsync((await _storage.LoadAsync<TokenResponse>("oidc_tokens"))!.RefreshToken);
+        ApiClient.ResetUnauthorizedThrottleForTest();
+        await Assert.ThrowsAsync<ApiException>(() => new OrderApiService(new ApiClient(account)).GetOrderCountAsync());
+        await Until(() => vm.Navigation.CurrentPage is LoginViewModel, "the login screen after the failed recovery");
+
+        // A new order as the polling fallback raises it opens no popup behind the login screen.
+        var popups = new List<NotificationWindow>();
+        using var watch = StyledElement.DataContextProperty.Changed.AddClassHandler<NotificationWindow>((w, _) => popups.Add(w));
+        vm.EventService.RaiseSyntheticNewOrder(new SocketEvent { Data = JsonDocument.Parse("{\"order\":{\"id\":\"o-1\"}}").RootElement });
+        await Task.Delay(100);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Empty(popups);
+    }
+
+    [AvaloniaFact]
+    public async Task A_store_switch_whose_save_fails_still_brings_up_the_stores_socket()
+    {
+        var vm = await SignInAsync();
+        var tmp = PathOf("account_info") + ".tmp"; // a folder in the save's way
+        try
+        {
+            await vm.SwitchAccountCommand.ExecuteAsync(vm.AccountItems.Single(a => a.Id == Bakery));
+            Directory.CreateDirectory(tmp);
+            await vm.SwitchAccountCommand.ExecuteAsync(vm.AccountItems.Single(a => a.Id == Cafe));
+            Assert.Equal((CafeName, typeof(HomeViewModel)), (vm.CurrentAccountName, vm.Navigation.CurrentPage!.GetType()));
+            await Until(() => vm.EventService.IsConnected, "the store's socket");
+        }
+        finally
+        {
+            if (Directory.Exists(tmp)) Directory.Delete(tmp);
+            await vm.LogoutCommand.ExecuteAsync(null);
+        }
+    }
+
+    /// <summary>Starts with no saved session and signs in with the login screen's button.</summary>
+    private static async Task<MainWindowViewModel> SignInAsync()
+    {
+        var vm = await StartAsync();
+        Assert.IsType<LoginViewModel>(vm.Navigation.CurrentPage).LoginCommand.Execute(null);
+        await Until(() => vm.Navigation.CurrentPage is HomeViewModel, "the home screen after signing in");
+        return vm;
     }
 
     private static async Task<MainWindowViewModel> StartAsync()

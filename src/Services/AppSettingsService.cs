@@ -145,8 +145,8 @@ public class AppSettingsService
         // Both modes fall back to 15 minutes. For example, server mode with no suggestion gives
         // 15, and last-accepted mode with 20 stored gives 20.
         if (UseServerSuggestedPrepTime)
-            return suggestedMinutes ?? 15;
-        return LastAcceptedPrepMinutes ?? 15;
+            return suggestedMinutes ?? Order.DefaultPrepMinutes;
+        return LastAcceptedPrepMinutes ?? Order.DefaultPrepMinutes;
     }
 
     /// <summary>

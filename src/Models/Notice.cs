@@ -41,8 +41,6 @@ public static class NoticeBodyLinks
         if (string.IsNullOrEmpty(body)) return result;
 
         var pos = 0;
-        int m;
-        string url, trail;
         foreach (System.Text.RegularExpressions.Match match in UrlPattern.Matches(body))
         {
             if (match.Index > pos)
@@ -50,13 +48,11 @@ public static class NoticeBodyLinks
                 result.Add(new NoticeBodySegment(body[pos..match.Index], false));
             }
 
-            url = match.Value.TrimEnd(TrailingPunctuation);
+            var url = match.Value.TrimEnd(TrailingPunctuation);
             result.Add(new NoticeBodySegment(url, true));
 
             // The trail is the trimmed suffix, kept as text so no body character is lost.
-            trail = match.Value;
-            m = url.Length;
-            trail = trail[m..];
+            var trail = match.Value[url.Length..];
 
             // pos moves past the whole match, trail included, so the next text segment starts
             // after it.

@@ -48,8 +48,7 @@ sealed class Program
             metadata.FirstOrDefault(a => a.Key == "Environment")?.Value);
         AppConfig.PosLogSharedSecret = metadata.FirstOrDefault(a => a.Key == "PosLogSecret")?.Value ?? "";
 
-        const string tag = "App";
-        AppLogger.Info(tag,
+        AppLogger.Info("App",
             $"Starting v{AppInfo.Version} build={buildId} " +
             $"env={AppConfig.Environment} " +
             $"({(Environment.Is64BitProcess ? "x64" : "x86")}, " +

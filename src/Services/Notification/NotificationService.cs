@@ -69,8 +69,7 @@ public class NotificationService : IDisposable
             int? suggestedPrepMinutes = null;
             bool? suggestedBasedOnStoreHistory = null;
 
-            var root = data;
-            if (root.TryGetProperty("order", out var orderEl))
+            if (data.TryGetProperty("order", out var orderEl))
             {
                 orderId = SafeGetString(orderEl, "id");
                 if (orderEl.TryGetProperty("suggestedPreparationMinutes", out var spm) && spm.ValueKind == System.Text.Json.JsonValueKind.Number)

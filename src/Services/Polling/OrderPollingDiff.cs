@@ -76,11 +76,11 @@ public static class OrderPollingDiff
 
         // An id counts as disappeared when it is tracked in lastStatusById but absent from
         // current. Pending orders in current still count as present.
-        foreach (var know in lastStatusById)
+        foreach (var known in lastStatusById)
         {
-            if (!currentIds.Contains(know.Key))
+            if (!currentIds.Contains(known.Key))
             {
-                result.DisappearedIds.Add(know.Key);
+                result.DisappearedIds.Add(known.Key);
             }
         }
 

@@ -94,7 +94,7 @@ public class OrderApiService : IOrderApiService
 
     public async Task AcceptOrderAsync(string orderId, int estimatedPreparationTime)
     {
-        // Phase 8-1: 정수(분)가 아닌 ISO 8601 절대 시각으로 전송.
+        // 정수(분)가 아닌 ISO 8601 절대 시각으로 전송.
         var dateTime = FormatEstimatedPreparationTime(estimatedPreparationTime, DateTimeOffset.Now);
         // The server receives an absolute time, not minutes. For example, 15 minutes at 12:00:00
         // local (+09:00) is sent as "...T12:15:00+09:00". The invariant culture keeps the digits
@@ -230,7 +230,7 @@ public class OrderApiService : IOrderApiService
             }
         }
 
-        // Phase 8-6: 노출용 추천 조리시간(분) / 매장 최근 주문기반 적용 여부.
+        // 노출용 추천 조리시간(분) / 매장 최근 주문기반 적용 여부.
         if (el.TryGetProperty("suggestedPreparationMinutes", out var suggestedEl) && suggestedEl.ValueKind == JsonValueKind.Number)
             order.SuggestedPreparationMinutes = suggestedEl.GetInt32();
 
@@ -278,7 +278,7 @@ public class OrderApiService : IOrderApiService
                 DateTime.TryParse(followEl.GetString(), out var followed))
                 order.Customer.FollowedAt = followed;
 
-            // Phase 8-5: storeOrderCount(매장별 주문 수) 파싱.
+            // storeOrderCount(매장별 주문 수) 파싱.
             if (custEl.TryGetProperty("storeOrderCount", out var storeOrderEl) && storeOrderEl.ValueKind == JsonValueKind.Number && storeOrderEl.TryGetInt32(out var storeOrderCount))
                 order.Customer.StoreOrderCount = storeOrderCount;
         }

@@ -87,10 +87,9 @@ public class StoreApiService : IStoreApiService
 
     public async Task ToggleManualClosureAsync(bool closed)
     {
-        var b = new { closed };
         // PutAsync is handed a pre-serialized JSON string, whereas PostAsync gets the object; the
         // body here is {"closed":true} or {"closed":false}.
-        var body = JsonSerializer.Serialize(b);
+        var body = JsonSerializer.Serialize(new { closed });
         using var doc = await _api.PutAsync("/api/v1/stores/manual-closure", body);
     }
 
@@ -103,8 +102,7 @@ public class StoreApiService : IStoreApiService
 
     public async Task SetAutoAcceptOrdersAsync(bool autoAccept)
     {
-        var b = new { autoAccept };
-        var body = JsonSerializer.Serialize(b);
+        var body = JsonSerializer.Serialize(new { autoAccept });
         using var doc = await _api.PutAsync("/api/v1/stores/auto-accept-orders", body);
     }
 

@@ -147,8 +147,7 @@ public static class BrowserLauncher
 
         // Edge is tried before Chrome. Firefox counts as a modern default but is never launched
         // directly from here.
-        string? result = FindAppPath("msedge.exe") ?? FindAppPath("chrome.exe");
-        return result;
+        return FindAppPath("msedge.exe") ?? FindAppPath("chrome.exe");
     }
 
     /// App Paths 키에서 exeName으로 등록된 값(=실행 파일 경로)을 찾는다.

@@ -607,7 +607,7 @@ public class OrderApiService : IOrderApiService
         // Unlike SafeGetString, any non-string kind, including numbers, yields null here.
         return valEl.ValueKind == JsonValueKind.Null
             ? null
-            : (valEl.ValueKind != JsonValueKind.String ? null! : valEl.GetString())!;
+            : (valEl.ValueKind != JsonValueKind.String ? null : valEl.GetString());
     }
 
     private static int? SafeGetNullableInt(JsonElement el, string prop)

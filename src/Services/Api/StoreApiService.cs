@@ -295,8 +295,8 @@ public class StoreApiService : IStoreApiService
         p.IsBrandPromotionActive = SafeGetBool(el, "isBrandPromotionActive");
         // A present but unrecognized method string becomes Fixed; only an absent or non-string
         // field gives null. Value is null unless discountValue is a JSON number.
-        p.Method = TryGetString(el, "discountMethod") is { } m ? MenuStatusExtensions.ParseDiscountMethod(m) : (DiscountMethod?)null;
-        p.Value = el.TryGetProperty("discountValue", out var vEl) && vEl.ValueKind == JsonValueKind.Number ? vEl.GetDouble() : (double?)null;
+        p.Method = TryGetString(el, "discountMethod") is { } m ? MenuStatusExtensions.ParseDiscountMethod(m) : null;
+        p.Value = el.TryGetProperty("discountValue", out var vEl) && vEl.ValueKind == JsonValueKind.Number ? vEl.GetDouble() : null;
         return p;
     }
 

@@ -77,7 +77,7 @@ public class OidcAuthService
                 + $"실행 프로세스: {processDesc}), 콜백 대기 시작 (redirect_uri={_redirectUri})");
 
             // 로그인 창에서 라우팅 중 잡음 콜백(favicon 등)이 섞여도 유효 콜백까지 계속 대기한다.
-            OidcAuthService.CallbackResult callback;
+            CallbackResult callback;
             IOidcCallbackRequest request;
             NameValueCollection query;
             while (true)
@@ -331,13 +331,13 @@ public class OidcAuthService
     /// 잡음 콜백(/favicon.ico 등)과 유효 콜백(code/state/error)을 구분한다.
     /// <see cref="CallbackResult.IsCallback"/>이 false면 204 후 계속 대기한다.
     /// </summary>
-    public static OidcAuthService.CallbackResult ClassifyCallback(string path, string? code, string? state, string? error)
+    public static CallbackResult ClassifyCallback(string path, string? code, string? state, string? error)
     {
         // OIDC 루프백은 code 또는 error를 포함한다. 경로만으로 콜백을 단정하지 않는다.
         bool isCallback = !string.IsNullOrEmpty(code) || !string.IsNullOrEmpty(error);
         // Empty values become null so later checks only test for null. Example: "?code=&state=x"
         // is not a callback and gets a 204.
-        return new OidcAuthService.CallbackResult
+        return new CallbackResult
         {
             IsCallback = isCallback,
             Code = string.IsNullOrEmpty(code) ? null : code,

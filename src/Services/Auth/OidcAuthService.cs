@@ -25,7 +25,7 @@ public class OidcAuthService
     /// This initial value only matters if ExchangeCodeAsync runs before AuthorizeAsync, which
     /// replaces it with the port actually bound.
     /// </summary>
-    private string _redirectUri = "http://127.0.0.1:19876/callback";
+    private string _redirectUri = AppConfig.OidcRedirectUri;
 
     /// <summary>
     /// OIDC PKCE 인증 플로우.

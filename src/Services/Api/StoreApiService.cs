@@ -87,10 +87,9 @@ public class StoreApiService : IStoreApiService
 
     public async Task ToggleManualClosureAsync(bool closed)
     {
-        var b = new { closed };
         // PutAsync is handed a pre-serialized JSON string, whereas PostAsync gets the object; the
         // body here is {"closed":true} or {"closed":false}.
-        var body = JsonSerializer.Serialize(b);
+        var body = JsonSerializer.Serialize(new { closed });
         using var doc = await _api.PutAsync("/api/v1/stores/manual-closure", body);
     }
 
@@ -103,8 +102,7 @@ public class StoreApiService : IStoreApiService
 
     public async Task SetAutoAcceptOrdersAsync(bool autoAccept)
     {
-        var b = new { autoAccept };
-        var body = JsonSerializer.Serialize(b);
+        var body = JsonSerializer.Serialize(new { autoAccept });
         using var doc = await _api.PutAsync("/api/v1/stores/auto-accept-orders", body);
     }
 
@@ -297,8 +295,8 @@ public class StoreApiService : IStoreApiService
         p.IsBrandPromotionActive = SafeGetBool(el, "isBrandPromotionActive");
         // A present but unrecognized method string becomes Fixed; only an absent or non-string
         // field gives null. Value is null unless discountValue is a JSON number.
-        p.Method = TryGetString(el, "discountMethod") is { } m ? MenuStatusExtensions.ParseDiscountMethod(m) : (DiscountMethod?)null;
-        p.Value = el.TryGetProperty("discountValue", out var vEl) && vEl.ValueKind == JsonValueKind.Number ? vEl.GetDouble() : (double?)null;
+        p.Method = TryGetString(el, "discountMethod") is { } m ? MenuStatusExtensions.ParseDiscountMethod(m) : null;
+        p.Value = el.TryGetProperty("discountValue", out var vEl) && vEl.ValueKind == JsonValueKind.Number ? vEl.GetDouble() : null;
         return p;
     }
 

@@ -11,7 +11,6 @@ namespace welretec.Services.Printer;
 public partial class PrinterService
 {
     private const string QueueUnavailable = "인쇄 대기가 길어 작업을 시작하지 못했어요. 프린터 연결을 확인한 뒤 주문 관리에서 다시 출력해 주세요.";
-    internal const string QueueUnavailableMessage = "인쇄 대기가 길어 작업을 시작하지 못했어요. 프린터 연결을 확인한 뒤 주문 관리에서 다시 출력해 주세요.";
 
     /// <summary>Test output larger than this is written in chunks of at most this many bytes.</summary>
     internal const int TestWriteChunkBytes = 2048;

@@ -19,7 +19,7 @@ namespace welretec.Services.Printer
 
     public class EscPosBuilder
     {
-        public const int DefaultColumns = 42;
+        public const int DefaultColumns = PaperWidth.Columns80;
         public int Columns { get; }
 
         readonly MemoryStream _buf = new();

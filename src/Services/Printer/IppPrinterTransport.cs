@@ -217,7 +217,7 @@ namespace welretec.Services.Printer
             {
                 UseProxy = false,
                 AllowAutoRedirect = false,
-                ConnectTimeout = TimeSpan.FromMilliseconds(3000),
+                ConnectTimeout = TimeSpan.FromMilliseconds(NetworkIo.ConnectTimeoutMs),
                 // Bound the lifetime of pooled connections so stale idle
                 // connections are not reused indefinitely.
                 PooledConnectionLifetime = TimeSpan.FromSeconds(30),

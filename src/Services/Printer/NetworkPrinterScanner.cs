@@ -35,7 +35,7 @@ public sealed class NetworkPrinterScanner : INetworkPrinterScanner
     /// </summary>
     public static NetworkPrinterScanner Default { get; } = new();
 
-    public const int ProbePort = 9100;
+    public const int ProbePort = NetworkPrinterAddress.DefaultPort;
     /// <summary>
     /// Cost of each silent host. At most 1024 hosts run 64 at a time, which makes 16 waves × 350 ms
     /// ≈ 5.6 s for the 9100 pass. Refused hosts add up to two more probes each.
@@ -59,8 +59,8 @@ public sealed class NetworkPrinterScanner : INetworkPrinterScanner
     /// </summary>
     public static readonly (int Port, NetworkPrinterProtocol Protocol)[] FallbackPorts =
     [
-        (515, NetworkPrinterProtocol.Lpd),
-        (631, NetworkPrinterProtocol.Ipp),
+        (NetworkPrinterAddress.LpdDefaultPort, NetworkPrinterProtocol.Lpd),
+        (NetworkPrinterAddress.IppDefaultPort, NetworkPrinterProtocol.Ipp),
     ];
 
     /// <summary>

@@ -13,7 +13,7 @@ namespace welretec.Services.Printer;
 /// </summary>
 public sealed class NetworkPrinterTransport : IPrinterTransport, IDisposable
 {
-    public const int ConnectTimeoutMs = 3000;
+    public const int ConnectTimeoutMs = NetworkIo.ConnectTimeoutMs;
 
     /// <summary>
     /// NetworkStream.WriteAsync는 상대가 수신을 멈추면 Task가 끝나지 않을 수 있다 — 워치독 시한을 두어

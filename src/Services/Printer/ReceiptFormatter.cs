@@ -10,13 +10,13 @@ public static class ReceiptFormatter
     /// <summary>
     /// On narrow paper only the height is doubled, so the title still fits the line.
     /// </summary>
-    private static EscPosBuilder TitleSize(EscPosBuilder b) => b.Columns < 42 ? b.Size(1, 2) : b.Size(2, 2);
+    private static EscPosBuilder TitleSize(EscPosBuilder b) => b.Columns < PaperWidth.Columns80 ? b.Size(1, 2) : b.Size(2, 2);
     /// <summary>
     /// At least two columns are kept so the table and rule widths never reach zero.
     /// </summary>
     private static int ClampColumns(int columns) => System.Math.Max(2, columns);
 
-    public static byte[] BuildOrderForm(Order order, bool isReprint, int columns = 42)
+    public static byte[] BuildOrderForm(Order order, bool isReprint, int columns = PaperWidth.Columns80)
     {
         var b = new EscPosBuilder(ClampColumns(columns)).Init();
         // The reprint marker is placed on its own line beneath the title.
@@ -59,7 +59,7 @@ public static class ReceiptFormatter
         return b.Build();
     }
 
-    public static byte[] BuildOrderReceipt(Order order, bool includeIngredient, bool isReprint, int columns = 42)
+    public static byte[] BuildOrderReceipt(Order order, bool includeIngredient, bool isReprint, int columns = PaperWidth.Columns80)
     {
         var b = new EscPosBuilder(ClampColumns(columns)).Init();
         TitleSize(b.AlignCenter().Bold(true)).Line("[당근 포장 주문] " + (isReprint ? "\n(재출력)" : "")).Feed(2)
@@ -176,7 +176,7 @@ public static class ReceiptFormatter
     }
 
     // 프린터 테스트 출력. 로고가 있으면 본문 뒤에 별도 장으로 붙는다.
-    public static TestPages BuildTestPages(int paperWidthMm = 80) =>
+    public static TestPages BuildTestPages(int paperWidthMm = PaperWidth.Mm80) =>
         BuildTestPages(paperWidthMm, TestLogoImage);
 
     internal static TestPages BuildTestPages(int paperWidthMm, PbmImage? logo)
@@ -198,7 +198,7 @@ public static class ReceiptFormatter
         return new TestPages(b.Build(), logoPage);
     }
 
-    public static byte[] BuildTest(int paperWidthMm = 80) =>
+    public static byte[] BuildTest(int paperWidthMm = PaperWidth.Mm80) =>
         BuildTestPages(paperWidthMm).Joined;
 
     internal static byte[] BuildTest(int paperWidthMm, PbmImage? logo) =>

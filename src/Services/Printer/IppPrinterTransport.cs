@@ -86,13 +86,13 @@ namespace welretec.Services.Printer
             {
                 // Only the timeout is turned into InvalidOperationException. Caller cancellation
                 // propagates unchanged because of the filter.
-                AppLogger.Warn(nameof(Printer), $"Network '{_address}' IPP request timed out after {sw.ElapsedMilliseconds}ms ({data.Length} bytes)");
+                AppLogger.Warn("Printer", $"Network '{_address}' IPP request timed out after {sw.ElapsedMilliseconds}ms ({data.Length} bytes)");
                 throw new InvalidOperationException(
                     $"Network printer {_address} did not accept data within {RequestTimeoutMs}ms");
             }
             catch (HttpRequestException ex)
             {
-                AppLogger.Warn(nameof(Printer), $"Network '{_address}' IPP request failed after {sw.ElapsedMilliseconds}ms: {ex.Message}");
+                AppLogger.Warn("Printer", $"Network '{_address}' IPP request failed after {sw.ElapsedMilliseconds}ms: {ex.Message}");
                 // Socket-level failure: surface as a connect failure.
                 // Anything else: surface as a write failure after connecting.
                 if (ex.InnerException is SocketException socket)
@@ -112,7 +112,7 @@ namespace welretec.Services.Printer
             if (status < 0 || status > 0xFF)
                 throw new IOException(
                     $"IPP Print-Job rejected: status 0x{(status < 0 ? 0xFFFF : status):X4} ({DescribeStatus(status)}) — path may be wrong");
-            AppLogger.Info(nameof(Printer), $"Network '{_address}' IPP Print-Job accepted (status 0x{status:X4}): {data.Length} bytes in {sw.ElapsedMilliseconds}ms (server-acked, not print-confirmed)");
+            AppLogger.Info("Printer", $"Network '{_address}' IPP Print-Job accepted (status 0x{status:X4}): {data.Length} bytes in {sw.ElapsedMilliseconds}ms (server-acked, not print-confirmed)");
         }
 
         /// <summary>

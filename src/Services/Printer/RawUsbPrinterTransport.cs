@@ -111,8 +111,7 @@ public sealed class RawUsbPrinterTransport : IPrinterTransport, IDisposable
                 new Win32Exception(2, "device not found"));
         if (id.Port == null && candidates.Count > 1)
         {
-            const string tag = "Printer";
-            AppLogger.Warn(tag,
+            AppLogger.Warn("Printer",
                 $"Raw USB '{id}' — 같은 기종이 {candidates.Count}대라 첫 장치({device.PortName ?? "?"})로 출력. " +
                 "슬롯 이름에 포트를 붙여 구분하세요.");
         }
@@ -133,8 +132,7 @@ public sealed class RawUsbPrinterTransport : IPrinterTransport, IDisposable
                 new Win32Exception(err == 32 ? 5 : err));
         }
         _handle = handle;
-        const string openTag = "Printer";
-        AppLogger.Info(openTag, $"Raw USB '{id}' opened ({device.Label}, port={device.PortName ?? "?"})");
+        AppLogger.Info("Printer", $"Raw USB '{id}' opened ({device.Label}, port={device.PortName ?? "?"})");
         return Task.CompletedTask;
     }
 

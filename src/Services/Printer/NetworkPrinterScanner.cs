@@ -228,7 +228,7 @@ public sealed class NetworkPrinterScanner : INetworkPrinterScanner
         {
             NetworkProbeResult r;
             // One host checked on demand, so it gets 1000 ms instead of the scan's 350 ms.
-            try { r = await DefaultProbeAsync(ip, port, ct, bindingTimeoutMs: 1000).ConfigureAwait(false); }
+            try { r = await DefaultProbeAsync(ip, port, ct, connectTimeoutMs: 1000).ConfigureAwait(false); }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch { r = NetworkProbeResult.NoReply; }
             // Answered 일 때만 프로토콜을 권고한다.
@@ -364,7 +364,7 @@ public sealed class NetworkPrinterScanner : INetworkPrinterScanner
     private static Task<NetworkProbeResult> DefaultProbeAsync(IPAddress ip, int port, CancellationToken ct)
         => DefaultProbeAsync(ip, port, ct, ProbeTimeoutMs);
 
-    private static async Task<NetworkProbeResult> DefaultProbeAsync(IPAddress ip, int port, CancellationToken ct, int bindingTimeoutMs)
+    private static async Task<NetworkProbeResult> DefaultProbeAsync(IPAddress ip, int port, CancellationToken ct, int connectTimeoutMs)
     {
         // IPv4 socket only, matching the IPv4-only candidates from CandidateHosts.
         using var client = new TcpClient(AddressFamily.InterNetwork);
@@ -372,7 +372,7 @@ public sealed class NetworkPrinterScanner : INetworkPrinterScanner
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // Linked, so either the caller's ct or this deadline cancels the connect. A deadline-only
         // cancel misses the ct filter below and ends as NoReply.
-        timeout.CancelAfter(bindingTimeoutMs);
+        timeout.CancelAfter(connectTimeoutMs);
 
         try
         {

@@ -221,7 +221,7 @@ public partial class PrinterService
                         {
                             await transport.WriteAsync(pages.Joined, ct);
                             result.Success = true;
-                            result.LogoWrite = pages.Logo == null ? "none" : "sent";
+                            result.LogoWrite = pages.Logo == null ? PrintSlotResult.LogoNone : PrintSlotResult.LogoSent;
                             return result;
                         }
                         await WriteInChunksAsync(transport, pages.Text, ct);
@@ -245,7 +245,7 @@ public partial class PrinterService
                     // never marks the test as failed.
                     if (pages.Logo == null)
                     {
-                        result.LogoWrite = "none";
+                        result.LogoWrite = PrintSlotResult.LogoNone;
                         return result;
                     }
 
@@ -253,7 +253,7 @@ public partial class PrinterService
                     try
                     {
                         await WriteInChunksAsync(transport, pages.Logo, ct, written => logoSent += written);
-                        result.LogoWrite = "sent";
+                        result.LogoWrite = PrintSlotResult.LogoSent;
                     }
                     catch (OperationCanceledException) when (ct.IsCancellationRequested)
                     {
@@ -324,7 +324,7 @@ public partial class PrinterService
             var padding = new byte[remaining + LeftMarginReset.Length];
             Buffer.BlockCopy(LeftMarginReset, 0, padding, remaining, LeftMarginReset.Length);
             await WriteInChunksAsync(transport, padding, ct);
-            return "failed";
+            return PrintSlotResult.LogoFailed;
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
@@ -333,7 +333,7 @@ public partial class PrinterService
         catch (Exception ex)
         {
             AppLogger.Warn("Printer", $"테스트 출력 그림 장 NUL 패딩 실패 — 프린터가 이미지 다운로드 대기일 수 있음, 다음 출력 앞부분 유실 가능 ({target.Type}:{target.Name}@{target.BaudRate}): {ex.Message}");
-            return "failed-unflushed";
+            return PrintSlotResult.LogoFailedUnflushed;
         }
     }
 
@@ -535,7 +535,7 @@ public partial class PrinterService
     {
         // The check compares array identity, so BluetoothOpenRetryBackoffMs must be returned as
         // this same instance. A copy with equal contents would never skip the retry.
-        return ReferenceEquals(backoff, BluetoothOpenRetryBackoffMs) && failure.Label == "device-not-found";
+        return ReferenceEquals(backoff, BluetoothOpenRetryBackoffMs) && failure.Label == SerialPortOpenFailureClassifier.DeviceNotFoundLabel;
     }
 
     private static string FormatOpenRetryResult(IReadOnlyList<(int Attempt, SerialPortOpenFailureInfo Failure)> failures, string outcome)
@@ -559,7 +559,7 @@ public static class PrinterSpoolerPresence
     {
         // Only USB printers are checked against the Windows printer list. Other types are never
         // reported missing.
-        if (!string.Equals(printerType, "usb", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(printerType, PrinterTransportFactory.UsbType, StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }

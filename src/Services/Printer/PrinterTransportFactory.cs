@@ -191,7 +191,7 @@ public class PrintSlotResult
     public int? BaudRate { get; set; }
     public string? FailureLabel { get; set; }
     /// <summary>True when the failure is a sharing conflict (port held by another app).</summary>
-    public bool IsPortBusy => FailureLabel == "port-busy-access-denied";
+    public bool IsPortBusy => FailureLabel == SerialPortOpenFailureClassifier.AccessDeniedLabel;
 
     /// <summary>
     /// Logo transport outcome. <c>null</c> = logo branch never ran. Otherwise one of

@@ -17,8 +17,8 @@ namespace welretec.ViewModels.Settings
 {
     /// <summary>
     /// 프린터 설정도우미 — 프린터 1대 슬롯(printer1~3)의 형식·시리얼 포트·전송속도를
-    /// 자동 탐지하고 테스트 출력으로 검증·적용하는 5단계 모달의 ViewModel
-    /// (docs/designs/프린터-설정도우미.md §2~§7). 순수 로직만 담당한다: 단계 흐름, 탐지(시리얼
+    /// 자동 탐지하고 테스트 출력으로 검증·적용하는 5단계 모달의 ViewModel.
+    /// 순수 로직만 담당한다: 단계 흐름, 탐지(시리얼
     /// 포트 열거), 테스트 출력 파이프라인, 적용할 설정 결과. 파일 I/O·저장·UI 표시(Window)
     /// 는 호출부(등록 모달 Apply·SettingsPrintersViewModel)의 책임이다.
     /// 4단계 설정(주문서/주문전표/원산지/용지폭)은 ReceiptSettings 가 프린터 단위 공용이라
@@ -193,7 +193,7 @@ namespace welretec.ViewModels.Settings
         [RelayCommand] private void NextFromConnectionCheck() { CurrentStep = 2; ScanDevicesAsync(); }
 
         /// <summary>포트·프린터 자동 스캔: (시리얼 포트) + (Windows 프린터 큐) + (드라이버 없는 USB 인쇄 장치)
-        /// — docs §3.4.2/§5.2. Task.Yield 로 스캔 중 상태를 먼저 그린 뒤 열거하고, 최신 스캔 세대의
+        /// — Task.Yield 로 스캔 중 상태를 먼저 그린 뒤 열거하고, 최신 스캔 세대의
         /// 결과만 반영한다 — 모달이 닫히거나 다시 검색한 뒤 뒤늦게 끝난 스캔이 컬렉션을 바꾸지 않도록 한다.
         /// 로컬 목록을 반영한 뒤 네트워크 프린터 검색을 이어 붙인다.</summary>
         [RelayCommand(AllowConcurrentExecutions = true)]
@@ -225,7 +225,7 @@ namespace welretec.ViewModels.Settings
                     d.OccupiedBySlotLabel = OccupiedLabelFor(d);
                     Devices.Add(d);
                 }
-                // 선택된 네트워크 프린터가 로컬 열거에 안 잡혀도 선택 유지(개업회의자료.md §8.2).
+                // 선택된 네트워크 프린터가 로컬 열거에 안 잡혀도 선택 유지.
                 DetectedDevice? selected = SelectedDevice;
                 // A network entry typed in by hand does not appear in local enumeration. It is
                 // added back, still selected, so a rescan does not silently drop the user's
@@ -261,7 +261,7 @@ namespace welretec.ViewModels.Settings
         }
 
         /// <summary>네트워크(랜) 프린터 스캔 결과 추가. Windows 프린터 큐로 이미 설치된 주소와
-        /// 목록에 이미 있는 주소는 건너뛴다(개업회의자료.md §8.2).</summary>
+        /// 목록에 이미 있는 주소는 건너뛴다.</summary>
         private async Task AppendNetworkDevicesAsync(int generation, List<DiscoveredPrinter> spooler)
         {
             if (_networkScanner == null) return;
@@ -335,7 +335,7 @@ namespace welretec.ViewModels.Settings
 
         /// <summary>사용자가 직접 입력한 네트워크 주소를 검증해 목록에 더하고 선택한다. 형식이 틀렸거나
         /// 다른 슬롯이 쓰는 주소면 입력칸에 이유를 보여 준다. 그 주소가 Windows 프린터 큐로 설치돼
-        /// 있으면 그 큐 항목을 대신 선택한다(개업회의자료.md §8.2).</summary>
+        /// 있으면 그 큐 항목을 대신 선택한다.</summary>
         [RelayCommand]
         private void AddManualNetworkPrinter()
         {
@@ -372,7 +372,7 @@ namespace welretec.ViewModels.Settings
                 && string.Equals(d.Name, installedQueueName, StringComparison.OrdinalIgnoreCase));
             if (queue != null)
             {
-                // Windows 프린터 큐로 설치된 주소는 그 큐 항목(Windows 인쇄 경로)으로 보낸다(개업회의자료.md §8).
+                // Windows 프린터 큐로 설치된 주소는 그 큐 항목(Windows 인쇄 경로)으로 보낸다.
                 AppLogger.Info(LogTag, $"네트워크 프린터 직접 입력 — {name} 은(는) Windows 프린터 '{queue.Name}' 으로 설치돼 있어 그 항목을 선택");
                 SelectDevice(queue);
                 // Clearing the field also clears any error through OnManualNetworkAddressChanged.
@@ -398,7 +398,7 @@ namespace welretec.ViewModels.Settings
         private void SelectDevice(DetectedDevice? device)
         {
             if (device == null) return;
-            // 다른 슬롯이 쓰는 프린터는 버튼 비활성에만 의존하지 않고 이 명령에서도 막는다(개업회의자료.md §8.2).
+            // 다른 슬롯이 쓰는 프린터는 버튼 비활성에만 의존하지 않고 이 명령에서도 막는다.
             if (device.IsOccupied)
             {
                 AppLogger.Info(LogTag, $"프린터 선택 차단 — {device.DisplayName} 은(는) {device.OccupiedBySlotLabel} 사용 중");
@@ -438,7 +438,7 @@ namespace welretec.ViewModels.Settings
         [ObservableProperty] private int _selectedBaudRate = 9600;
 
         /// <summary>"테스트를 실제로 시도한 속도"와 "사용자가 '나왔어요'라고 확인한 속도"를 분리한다.
-        /// 적용은 사용자가 확인한 속도를 우선한다(개업회의자료.md §8.2).</summary>
+        /// 적용은 사용자가 확인한 속도를 우선한다.</summary>
         private int? _confirmedBaudRate;
         private bool _userConfirmedPrinting;
         private IReadOnlyList<int> _baudCandidates = Array.Empty<int>();
@@ -449,7 +449,7 @@ namespace welretec.ViewModels.Settings
         public bool TestStateAskUser => TestState == TestPrintState.AskUser;
         public bool TestStateNeedsHelp => TestState == TestPrintState.Error || TestState == TestPrintState.NoOutput;
 
-        /// <summary>제목은 검증 결과가 아니라 보내기 상태만 말한다(개업회의자료.md §8.2).</summary>
+        /// <summary>제목은 검증 결과가 아니라 보내기 상태만 말한다.</summary>
         public string TestStepTitle => TestState switch
         {
             TestPrintState.AskUser => "테스트 출력을 보냈어요",
@@ -660,7 +660,7 @@ namespace welretec.ViewModels.Settings
             OnPropertyChanged(nameof(RetryButtonText));
         }
 
-        /// <summary>자동 포트/속도 선택(docs §3.4): 선택된 프린터에 테스트 출력을 보낸다.
+        /// <summary>자동 포트/속도 선택: 선택된 프린터에 테스트 출력을 보낸다.
         /// 시리얼은 현재 후보 속도로 보내고, 사용자가 "나왔어요"라고 확인하기 전까지
         /// 그 속도를 확정하지 않는다.</summary>
         [RelayCommand]
@@ -780,7 +780,7 @@ namespace welretec.ViewModels.Settings
             }
             else if (device.IsNetwork && NetworkPrinterGuide.IsProtocolRejected(result.Error))
             {
-                // 연결은 됐지만 프린터가 큐 이름·경로를 거절한 경우(개업회의자료.md §8.1).
+                // 연결은 됐지만 프린터가 큐 이름·경로를 거절한 경우.
                 ErrorMessage = NetworkPrinterGuide.ProtocolRejectedHeadline(device.Name);
                 ErrorGuide = "프린터와 통신은 됐지만 프린터가 작업을 거절했어요. 큐 이름이나 경로가 프린터 설정과 다를 때 이렇게 돼요.\n\n▶ 이렇게 확인해보세요\n1. 프린터 자체 테스트 용지나 웹 설정 페이지에서 LPD 큐 이름(예: lp, raw, PASSTHRU) 또는 IPP 경로를 확인해주세요\n2. [이전]으로 돌아가 'lpd://프린터IP/큐이름' 또는 'ipp://프린터IP/경로' 형식으로 직접 입력해주세요\n3. 다른 POS 프로그램에서 잘 나오는 프린터라면, 그 프로그램의 프린터 설정에 적힌 큐 이름을 그대로 써주세요\n4. 그래도 안 되면 프린터 전원을 껐다 켠 뒤 [다시 시도]를 눌러주세요";
                 AppLogger.Info(LogTag, $"프로토콜 거절 판정 — {device.Name}: {result.Error}");
@@ -843,7 +843,7 @@ namespace welretec.ViewModels.Settings
         }
 
         // === Step 3 하단 결과 버튼 ===
-        /// <summary>영수증이 나옴 — 현재 속도를 확정하고 상점 설정 단계로 이동(build-test-list §6.5 ③).</summary>
+        /// <summary>영수증이 나옴 — 현재 속도를 확정하고 상점 설정 단계로 이동.</summary>
         [RelayCommand]
         private void TestPrintSucceeded()
         {
@@ -860,7 +860,7 @@ namespace welretec.ViewModels.Settings
         }
 
         /// <summary>영수증이 안 나옴 — 시리얼이고 후보가 남아 있으면 다음 속도 안내를 띄우고,
-        /// 후보를 모두 소진했으면 일반 문제 해결 안내를 띄운다(build-test-list §6.5 ③~⑤).</summary>
+        /// 후보를 모두 소진했으면 일반 문제 해결 안내를 띄운다.</summary>
         [RelayCommand]
         private void TestPrintFailed()
         {
@@ -890,7 +890,7 @@ namespace welretec.ViewModels.Settings
                 _baudAttemptIndex = 0;
                 if (_baudCandidates.Count > 0) SelectedBaudRate = _baudCandidates[0];
                 // 네트워크 프린터는 IP 오입력·프린터 상태를, 블루투스는 연결 끊김을, 가상 포트는 실제 프린터가
-                // 아닐 가능성을 먼저 안내한다(개업회의자료.md §8.2).
+                // 아닐 가능성을 먼저 안내한다.
                 if (SelectedDevice?.IsNetwork ?? false)
                 {
                     ErrorMessage = "영수증이 나오지 않았나요?";
@@ -917,7 +917,7 @@ namespace welretec.ViewModels.Settings
                 {
                     ErrorGuide = PrinterModelHints.Guide(SelectedDevice.ModelHint) + "\n\n" + ErrorGuide;
                 }
-                // Windows 에 설치돼 있어야 하는 프린터가 스풀러에 없으면 설치 확인을 안내한다(개업회의자료.md §8.2).
+                // Windows 에 설치돼 있어야 하는 프린터가 스풀러에 없으면 설치 확인을 안내한다.
                 if (PrinterSpoolerPresence.IsMissing(SelectedDevice?.Type, SelectedDevice?.Name, _enumeratePrinters))
                 {
                     ErrorGuide += "\n\nWindows에 이 프린터가 설치되어 있는지 확인해주세요.\n제어판 > 장치 및 프린터 목록에 보이지 않는다면, 프린터 드라이버를 다시 설치한 뒤 다시 시도해주세요.";
@@ -945,7 +945,7 @@ namespace welretec.ViewModels.Settings
         }
 
         // === Step 4: 추가 설정 ===
-        /// <summary>4단계 설정 — 편집 상태이며 호출부가 프로파일 Receipt 에 복사한다(프린터 단위 공용, docs 선언 3).</summary>
+        /// <summary>4단계 설정 — 편집 상태이며 호출부가 프로파일 Receipt 에 복사한다(프린터 단위 공용).</summary>
         [ObservableProperty] private bool _orderFormEnabled = true;
         [ObservableProperty] private int _orderFormCount = 1;
         [ObservableProperty] private bool _receiptEnabled = true;
@@ -980,7 +980,7 @@ namespace welretec.ViewModels.Settings
 
         // === 종료 시도(헤더 ✕ 또는 "직접 설정하기") ===
         /// <summary>Step 2 이후의 이탈은 진행한 검색·테스트를 잃으므로 확인 창을 띄우고,
-        /// Step 1 에서는 잃을 것이 없어 바로 닫는다(개업회의자료.md §8.2).</summary>
+        /// Step 1 에서는 잃을 것이 없어 바로 닫는다.</summary>
         [RelayCommand]
         private void RequestManualSetup()
         {
@@ -1054,7 +1054,7 @@ namespace welretec.ViewModels.Settings
             _ => ""
         };
 
-        // statusIcon(saving/success/error/idle, build-test-list §4.6) 기준 배지 배경·글자색.
+        // 진단 상태별 배지 배경·글자색.
         private static string StatusBadgeBg(DiagnoseStatus status) => status switch
         {
             DiagnoseStatus.Success => "#DCFCE7",
@@ -1115,7 +1115,6 @@ namespace welretec.ViewModels.Settings
         // 장치 탐지
         //   - (a) 시리얼 포트: SerialPort.GetPortNames() + 제조사 식별
         //   - (b) Windows 프린터 큐: WindowsPrinterEnumerator 열거
-        //     (docs/designs/포맷프린터-확장.md §3.3)
         //   - (c) Windows 프린터 큐에 없는 USB 인쇄 장치
         // ==================================================================
         /// <summary>사무용(레이저·잉크젯·복합기) 드라이버 토큰 — 영수증 프린터가 아니므로
@@ -1151,7 +1150,7 @@ namespace welretec.ViewModels.Settings
             var devices = new List<DetectedDevice>();
             var serialDevices = new List<DetectedDevice>();
             // Windows 프린터 큐 열거 먼저: 가상/스풀 프린터가 어떤 COM 포트를 쓰는지 알아야
-            // 시리얼 경로에서 그 포트를 영수증 프린터로 잘못 잡는 오분류(docs §7.1 #3)를 막을 수 있다.
+            // 시리얼 경로에서 그 포트를 영수증 프린터로 잘못 잡는 오분류를 막을 수 있다.
             var printers = new List<DiscoveredPrinter>();
             try
             {
@@ -1163,7 +1162,7 @@ namespace welretec.ViewModels.Settings
                 AppLogger.Warn(LogTag, $"설치된 프린터 열거 실패(스풀러): {ex.Message}");
             }
             spoolerPrinters = printers;
-            // 스풀러 프린터가 쓰는 COM 포트는 별도 시리얼 항목으로 중복 표시하지 않는다(P0, docs §7.1 #3').
+            // 스풀러 프린터가 쓰는 COM 포트는 별도 시리얼 항목으로 중복 표시하지 않는다.
             HashSet<string> printerOwnedPorts = PrinterDeviceMerge.PrinterOwnedComPorts(printers);
 
             // (a) 시리얼/COM 포트. 스풀러 출력 포트인 항목은 제외한다.

@@ -55,7 +55,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
             _eventService.Connected += OnSocketConnected;
         }
 
-        // 30second elapsed time update (COM-989)
+        // 30second elapsed time update
         _orderTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(30) };
         // Finished orders are not refreshed by this timer.
         _orderTimer.Tick += (_, _) =>
@@ -79,7 +79,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
     public OrderManagementViewModel() : this(new NavigationService(), new AccountInfo()) { }
 
     /// <summary>
-    /// 하단 연결 배지가 공유하는 영업 운영 상태 (COM-993·1002).
+    /// 하단 연결 배지가 공유하는 영업 운영 상태.
     /// </summary>
     public Common.OperationStatusViewModel OperationStatus { get; }
 
@@ -152,7 +152,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(PhoneDialogBodyText))] private bool _isSafePhoneNumber;
     [ObservableProperty] [NotifyPropertyChangedFor(nameof(PhoneDialogBodyText))] private bool _hasPhoneError;
 
-    /// <summary>전화번호 다이얼로그 안내 문구 — Avalonia 바인딩은 Condition 미지원이라 가시성 대신 텍스트로 분기(COM-985).</summary>
+    /// <summary>전화번호 다이얼로그 안내 문구 — Avalonia 바인딩은 Condition 미지원이라 가시성 대신 텍스트로 분기.</summary>
     public string PhoneDialogBodyText =>
         HasPhoneError ? "전화번호를 불러올 수 없어요." :
         IsPhoneLoading ? "고객과 통화할 수 있는 안심번호를 안내해요." :
@@ -185,7 +185,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
         OnPropertyChanged(nameof(IsFinishedDetail));
         OnPropertyChanged(nameof(RenotifyButtonText));
         OnPropertyChanged(nameof(CanRenotify));
-        // 고객이 예약한 조리 시간을 주문 상세의 조리 시간 선택에 반영(COM-993 §5)
+        // 고객이 예약한 조리 시간을 주문 상세의 조리 시간 선택에 반영
         if (!_suppressDetailRefresh)
             PrepTime = _appSettings?.ResolveDefaultPrepMinutes(value?.SuggestedPreparationMinutes)
                 ?? value?.SuggestedPreparationMinutes ?? 15;
@@ -369,7 +369,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
     }
 
     /// <summary>
-    /// 주문 선택 시 백그라운드로 phone-number 가용 여부 체크 (COM-985).
+    /// 주문 선택 시 백그라운드로 phone-number 가용 여부 체크.
     /// 조회가 실패하면 order.IsPhoneExpired = true 로 마킹 → 버튼 숨김.
     /// 한번 체크한 주문은 _prefetchedPhoneOrderIds 로 캐싱.
     /// </summary>
@@ -703,7 +703,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
             // 수락한 주문에만 오늘 버블 응답 건수로 집계
             if (acceptedOrder.SuggestedPreparationMinutes.HasValue)
                 _appSettings?.RecordSuggestBubbleAcceptedToday();
-            // 평균 설정 조리 시간 집계(COM-993) — 수락 성공 후 실제 선택한 분
+            // 평균 설정 조리 시간 집계 — 수락 성공 후 실제 선택한 분
             _appSettings?.RecordAcceptedPrepMinutes(acceptedPrepTime);
             ShowStatus($"주문을 수락했어요.\n설정하신 {acceptedPrepTime}분 내 조리를 완료해주세요.");
             await PrintAcceptedFallbackAsync(acceptedOrder);
@@ -718,7 +718,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
     }
 
     /// <summary>
-    /// 소켓 미연결·폴링 폴백 비활성 상태의 수락 직후 로컬 자동출력 폴백(COM-996).
+    /// 소켓 미연결·폴링 폴백 비활성 상태의 수락 직후 로컬 자동출력 폴백.
     /// 설정 자동출력(마스터/개별)이 켜져 있어도 실출력되도록 강제 출력 — 연결 중에는 호출하지 않아 이중 출력 방지.
     /// </summary>
     private async Task PrintAcceptedFallbackAsync(Order acceptedOrder)
@@ -771,7 +771,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
         // handed over directly.
         if (SelectedOrder.Status == OrderStatus.Accepted)
         {
-            // 조리 중(접수) 주문 → 고객 미도착 가능성 안내 다이얼로그 (COM-993 §7)
+            // 조리 중(접수) 주문 → 고객 미도착 가능성 안내 다이얼로그
             IsCompletePickupConfirmOpen = true;
             return;
         }
@@ -831,7 +831,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
         catch
         {
             HasPhoneError = true;
-            // 번호를 불러오지 못하면 버튼 자체를 숨겨 재시도 여지를 차단. (COM-985)
+            // 번호를 불러오지 못하면 버튼 자체를 숨겨 재시도 여지를 차단.
             order.IsPhoneExpired = true;
         }
         finally

@@ -104,7 +104,7 @@ public partial class AppUpdateViewModel : ObservableObject
         _updateService.OnLevelChanged += OnServiceLevelChanged;
     }
 
-    // MainWindow DataContext = MainWindowViewModel (docs/avalonia-compat-notes.md 규칙 3).
+    // MainWindow DataContext = MainWindowViewModel.
     // ServiceLocator.AppUpdate가 이 생성자로 만들며, UpdateService 없는 호출 방어로 내부 인스턴스를 만든다.
     public AppUpdateViewModel() : this(new UpdateService())
     {
@@ -129,7 +129,7 @@ public partial class AppUpdateViewModel : ObservableObject
         // Level is assigned after the dismissal reset, so its IsRecommended notification already
         // sees the cleared flag.
         Level = level;
-        // Level 변경의 IsRecommended 알림만으로는 배너 바인딩이 안 걸릴 수 있어 명시 통지(채번기 규칙 연결).
+        // Level 변경의 IsRecommended 알림만으로는 배너 바인딩이 안 걸릴 수 있어 명시 통지.
         OnPropertyChanged(nameof(IsRecommended));
         OnPropertyChanged(nameof(IsUpdateRequired));
     }
@@ -164,7 +164,7 @@ public partial class AppUpdateViewModel : ObservableObject
             // Busy(다른 확인이 끝나는 중)는 결과가 아니라 다시 시도할 순간이다. "다시 눌러주세요"라는
             // 가짜 선택지 대신 짧은 간격으로 내부에서 재확인한다. 실제 다운로드/재시작이 시작되면 버튼은
             // Busy가 아닌 결과를 돌려주므로, 루프가 다운로드 도중에 확인을 거듭하지는 않는다. 살아 있는
-            // 작업이 확언하지 못하면 제한 후 "건너뜀"으로만 기록한다(I5).
+            // 작업이 확언하지 못하면 제한 후 "건너뜀"으로만 기록한다.
             var attempt = 0;
             while (true)
             {
@@ -187,7 +187,7 @@ public partial class AppUpdateViewModel : ObservableObject
         catch (Exception ex)
         {
             // Fire-and-forget(method.Invoke)에서 throw하면 AppUpdate 호출부에 UnobservedTaskException 시한폭탄이
-            // 남는다(채번기 규칙 연결) — 반드시 최상위에서 삼키고 "실패"로 사용자에게 알린다.
+            // 남는다 — 반드시 최상위에서 삼키고 "실패"로 사용자에게 알린다.
             AppLogger.Error("Update", $"Restart-to-update failed: {ex.Message}");
             outcome = UpdateCycleOutcome.Failed;
         }

@@ -523,8 +523,8 @@ namespace welretec.ViewModels.Discount
 
         public bool ShowGeneralBanner => ShowForm && !IsDiscountEnabled;
 
-        public string GeneralBannerLabel => "우리 동네 가게 분석";
-        public string GeneralBannerLine1 => "할인 등록한 매장은";
+        public string GeneralBannerLabel => DiscountCopy.GeneralBannerLabel;
+        public string GeneralBannerLine1 => DiscountCopy.GeneralBannerLine1;
         public string GeneralBannerLine2 => DiscountCopy.GeneralBannerLine2;
 
         private DiscountCopy.BrandPromotionCardCopy? PromoCopy =>
@@ -548,12 +548,12 @@ namespace welretec.ViewModels.Discount
         public double PromoDuringBarWidth =>
             Performance?.BrandPromotion is { } p
                 ? DiscountCopy.BarWidthFor(p.DuringRevenue, p.DuringRevenue, PromoBarMaxWidth)
-                : 6;
+                : DiscountCopy.BarMinWidth;
 
         public double PromoAfterBarWidth =>
             Performance?.BrandPromotion is { } p
                 ? DiscountCopy.BarWidthFor(p.AfterRevenue, p.DuringRevenue, PromoBarMaxWidth)
-                : 6;
+                : DiscountCopy.BarMinWidth;
 
         [RelayCommand(CanExecute = nameof(CanApplyBrandPromotionCondition))]
         private async Task ApplyBrandPromotionConditionAsync()
@@ -623,7 +623,7 @@ namespace welretec.ViewModels.Discount
 
         public string BrandPromotionText => IsBrandPromotionActive
             ? DiscountCopy.BrandPromotionText(BrandPromotion)
-            : (!IsEditable ? "본사 프로모션이 진행 중이에요. 종료 후에는 직접 설정한 할인으로 자동 변경돼요." : "");
+            : (!IsEditable ? DiscountCopy.BrandPromotionOngoingText : "");
 
         /// <summary>
         /// Every computed property bound by the view must be listed here, or the view will not

@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using welretec.Models;
 
 namespace welretec.ViewModels.Notification;
 
@@ -25,7 +26,7 @@ public partial class NotificationViewModel : ViewModelBase
     private string _title = "";
 
     [ObservableProperty]
-    private int _prepTime = 15;
+    private int _prepTime = Order.DefaultPrepMinutes;
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasSuggestedPrepTime))]

@@ -44,7 +44,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
             storeApi ?? new StoreApiService(new ApiClient(accountInfo)),
             accountInfo.CurrentBaId);
 
-        PrepTime = 15;
+        PrepTime = Order.DefaultPrepMinutes;
 
         if (_eventService != null)
         {
@@ -128,7 +128,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
     private const int MaxPrepMinutes = 40;
 
     [ObservableProperty]
-    private int _prepTime = 15;
+    private int _prepTime = Order.DefaultPrepMinutes;
 
     [RelayCommand]
     private void IncreasePrepTime()
@@ -188,7 +188,7 @@ public partial class OrderManagementViewModel : ViewModelBase, INavigationLeave
         // 고객이 예약한 조리 시간을 주문 상세의 조리 시간 선택에 반영
         if (!_suppressDetailRefresh)
             PrepTime = _appSettings?.ResolveDefaultPrepMinutes(value?.SuggestedPreparationMinutes)
-                ?? value?.SuggestedPreparationMinutes ?? 15;
+                ?? value?.SuggestedPreparationMinutes ?? Order.DefaultPrepMinutes;
         // Phone dialog state belongs to one order, so it is cleared on every selection change.
         IsPhoneDialogOpen = false;
         PhoneNumberText = "";

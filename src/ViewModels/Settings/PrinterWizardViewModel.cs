@@ -285,9 +285,9 @@ namespace welretec.ViewModels.Settings
                     // case-insensitively, is skipped as well.
                     if (installedAddresses.Contains(p.Address)) continue;
                     if (Devices.Any(d => d.IsNetwork && string.Equals(d.Name, p.Name, StringComparison.OrdinalIgnoreCase))) continue;
-                    DetectedDevice added1 = NetworkDevice(p.Name);
-                    added1.OccupiedBySlotLabel = OccupiedLabelFor(added1);
-                    Devices.Add(added1);
+                    DetectedDevice device = NetworkDevice(p.Name);
+                    device.OccupiedBySlotLabel = OccupiedLabelFor(device);
+                    Devices.Add(device);
                     added++;
                 }
                 if (added > 0)
@@ -816,9 +816,9 @@ namespace welretec.ViewModels.Settings
         /// <summary>네트워크 연결 실패 진단에 쓰는 로컬 IPv4 주소·마스크. 조회에 실패하면 빈 목록이다.</summary>
         private static IEnumerable<(IPAddress Address, IPAddress Mask)> LocalIPv4Safe()
         {
-            // Item2 is the address and Item3 the mask. Any failure yields an empty list, so
+            // Any failure yields an empty list, so
             // diagnosis still runs without local network data.
-            try { return NetworkPrinterScanner.LocalIPv4().Select(h => (h.Item2, h.Item3)).ToList(); }
+            try { return NetworkPrinterScanner.LocalIPv4().Select(h => (h.Address, h.Mask)).ToList(); }
             catch { return Array.Empty<(IPAddress, IPAddress)>(); }
         }
 
@@ -832,7 +832,7 @@ namespace welretec.ViewModels.Settings
                 string spoolerText = spooler.Count == 0 ? "(none)"
                     : string.Join(", ", spooler.Select(p => $"{p.Name}[{p.PortName}]{(p.IsVirtualPrinter ? "(virtual)" : "")}"));
                 string network;
-                try { network = string.Join(", ", NetworkPrinterScanner.LocalIPv4().Select(h => $"{h.Item2}/{h.Item3}")); }
+                try { network = string.Join(", ", NetworkPrinterScanner.LocalIPv4().Select(h => $"{h.Address}/{h.Mask}")); }
                 catch (Exception ex) { network = $"(조회 실패: {ex.Message})"; }
                 return $"진단 스냅샷 — serialPorts=[{string.Join(", ", communicationPorts)}], spoolerPrinters=[{spoolerText}], localIPv4=[{network}]";
             }

@@ -1073,10 +1073,10 @@ public partial class MainWindowViewModel : ViewModelBase
     private async Task PrintOrderAsync(Order order)
     {
         // Print both the kitchen order form and the receipt.
-        var result = await _printerService.PrintOrderFormAsync(order);
-        AppLogger.Info("Printer", $"OrderForm: attempted {result.Slots.Count}, succeeded {result.Slots.Count(s => s.Success)}");
-        var result2 = await _printerService.PrintOrderReceiptAsync(order);
-        AppLogger.Info("Printer", $"Receipt: attempted {result2.Slots.Count}, succeeded {result2.Slots.Count(s => s.Success)}");
+        var orderFormResult = await _printerService.PrintOrderFormAsync(order);
+        AppLogger.Info("Printer", $"OrderForm: attempted {orderFormResult.Slots.Count}, succeeded {orderFormResult.Slots.Count(s => s.Success)}");
+        var receiptResult = await _printerService.PrintOrderReceiptAsync(order);
+        AppLogger.Info("Printer", $"Receipt: attempted {receiptResult.Slots.Count}, succeeded {receiptResult.Slots.Count(s => s.Success)}");
     }
 
     [RelayCommand]

@@ -72,14 +72,14 @@ namespace welretec.ViewModels.Help
             _utcNow = utcNow ?? (() => DateTime.UtcNow);
             // Windows older than 10 gets the Control Panel path. Windows 10+ and non-Windows get
             // the Settings path.
-            var wholePartyBrowserGuide = OperatingSystem.IsWindows() && !OperatingSystem.IsWindowsVersionAtLeast(10) ?
+            var browserChangeGuide = OperatingSystem.IsWindows() && !OperatingSystem.IsWindowsVersionAtLeast(10) ?
                 "제어판 > 기본 프로그램 > 기본 프로그램 설정에서 사용할 브라우저를 선택해 기본 프로그램으로 설정해 주세요." :
                 "PC에서 설정 > 앱 > 기본 앱에서 사용할 브라우저를 선택해 기본 브라우저로 설정해 주세요.";
             // The replacement must happen before AnswerChanged is wired below, or the new item
             // would never refresh CanNext.
             _loginItems[1] = new HelpCheckItem(
                 _loginItems[1].Title,
-                _loginItems[1].Detail + "\n\n웹 브라우저 변경 방법\n" + wholePartyBrowserGuide,
+                _loginItems[1].Detail + "\n\n웹 브라우저 변경 방법\n" + browserChangeGuide,
                 requiresBrowserSetup: true);
             foreach (var item in _loginItems.Concat(_printerItems))
                 item.AnswerChanged = NotifyAnswersChanged;

@@ -34,7 +34,7 @@ namespace welretec.Views.OrderManagement
             InitializeOrderCardThemes();
             InitializeComponent();
 
-            // The list, discount-line and calendar templates are built in code (.3-.5, .7, .8).
+            // The list, discount-line and calendar templates are built in code, each in its partial file.
             NewOrdersList.ItemTemplate = new FuncDataTemplate<Order>((_, _) => BuildOrderSummaryHeader());
             InProgressList.ItemTemplate = new FuncDataTemplate<Order>((_, _) => BuildOrderSummaryRow());
             FinishedListBox.ItemTemplate = new FuncDataTemplate<Order>((_, _) => BuildOrderSummary());

@@ -14,7 +14,7 @@ namespace welretec.Views.Home;
 
 public partial class NoticeDetailWindow : Window
 {
-    // NL 문서 §2.5 — 슬라이드 화살표 색상. 해당 방향으로 스크롤할 수 있으면
+    // 슬라이드 화살표 색상. 해당 방향으로 스크롤할 수 있으면
     // 흰색, 끝에 닿았으면 회색. 스크롤/레이아웃 변경 때마다 다시 평가한다.
     private static readonly IBrush ChevronCanScrollBrush =
         Brushes.White;
@@ -22,7 +22,7 @@ public partial class NoticeDetailWindow : Window
         new SolidColorBrush(Color.Parse("#d1d3d8"));
 
     /// <summary>
-    /// NL 문서 §2.5 — 1회 클릭당 본문을 이동하는 픽셀 오프셋.
+    /// 1회 클릭당 본문을 이동하는 픽셀 오프셋.
     /// </summary>
     private const double ScrollStepPx = 200.0;
 
@@ -51,7 +51,7 @@ public partial class NoticeDetailWindow : Window
         PublishedAtText.IsVisible = PublishedAtText.Text.Length > 0;
         BuildBodyInlines(notice.Body);
 
-        // NL 문서 §2.5 — 스크롤/레이아웃 변경 시 화살표 색상·가시성 갱신.
+        // 스크롤/레이아웃 변경 시 화살표 색상·가시성 갱신.
         BodyScrollViewer.PropertyChanged += (_, args) =>
         {
             if (args.Property == ScrollViewer.ExtentProperty
@@ -67,7 +67,7 @@ public partial class NoticeDetailWindow : Window
     }
 
     /// <summary>
-    /// NL 문서 §2.5 — 화살표 가시성 + 4-상태 색상 갱신.
+    /// 화살표 가시성 + 4-상태 색상 갱신.
     /// </summary>
     private void UpdateScrollArrows()
     {
@@ -110,7 +110,7 @@ public partial class NoticeDetailWindow : Window
     }
 
     /// <summary>
-    /// NL 문서 §2.5 — 본문을 N픽셀 이동 (1회 클릭당 200px 묶음 이동).
+    /// 본문을 N픽셀 이동 (1회 클릭당 200px 묶음 이동).
     /// </summary>
     private void ScrollBy(double deltaPx)
     {

@@ -223,7 +223,7 @@ namespace welretec.Views.Home
             menuList.Children.Add(CreateDivider(view, new Thickness(0)));
             menuList.Children.Add(CreateMenuButton(view, "할인설정", "NavigateToStoreDiscountCommand", null));
             menuList.Children.Add(CreateDivider(view, new Thickness(0)));
-            // Printing and alerts share OpenSettingsCommand. The parameter "printer" or "alert" is
+            // Printing and alerts share NavigateToSettingsCommand. The parameter "printer" or "alert" is
             // the only thing that tells them apart.
             menuList.Children.Add(CreateMenuButton(view, "프린트", "NavigateToSettingsCommand", "printer"));
             menuList.Children.Add(CreateDivider(view, new Thickness(0)));
@@ -289,7 +289,7 @@ namespace welretec.Views.Home
                 Height = 24,
             };
             // The empty-state text and the item list overlap in the same Panel. Only
-            // Notice.IsEmpty decides whether the text shows.
+            // NoticeList.IsEmpty decides whether the text shows.
             emptyNotice.Bind(Visual.IsVisibleProperty, new Binding("NoticeList.IsEmpty"));
             noticeList.Children.Add(emptyNotice);
 
@@ -391,7 +391,7 @@ namespace welretec.Views.Home
             Grid.SetColumn(updateButton, 1);
             updateButton.Classes.Add("updateAction");
             updateButton.Bind(Button.CommandProperty, new Binding("AppUpdate.RestartCommand"));
-            // Enabling follows Update.IsBusy, not IsInProgress, so the button can be disabled by a
+            // Enabling follows AppUpdate.IsApplying, not IsInProgress, so the button can be disabled by a
             // different flag than the one that swaps the message text.
             updateButton.Bind(InputElement.IsEnabledProperty, new Binding("!AppUpdate.IsApplying"));
             updateButton.Bind(ToolTip.TipProperty, new Binding("AppUpdate.RestartStatusTooltip"));

@@ -5,7 +5,6 @@ using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Media.Immutable;
 
 namespace welretec.Views.Home
 {
@@ -21,7 +20,7 @@ namespace welretec.Views.Home
             // null background.
             var row = new Button
             {
-                Background = new ImmutableSolidColorBrush(0x00FFFFFFu),
+                Background = TransparentBrush,
                 BorderThickness = new Thickness(0.0, 0.0, 0.0, 0.0),
                 Padding = new Thickness(0.0, 0.0, 0.0, 0.0),
                 Height = 24.0,

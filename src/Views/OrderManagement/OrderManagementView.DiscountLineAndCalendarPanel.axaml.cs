@@ -13,7 +13,7 @@ namespace welretec.Views.OrderManagement
         /// Every binding here resolves against the row's inherited DataContext, so the item must
         /// expose Label, SubLabel, HasSubLabel, HasBadge, BadgeText and AmountText (DiscountLine).
         /// </summary>
-        private Control BuildSummaryRow()
+        private Control BuildDiscountLineRow()
         {
             // Star width for the left panel and Auto for the value keep the value at its natural
             // width, with the labels taking whatever space remains.

@@ -20,7 +20,7 @@ public partial class OrderManagementView : UserControl
     /// Builds the order summary from code. Its bindings name no source, so they resolve against the
     /// inherited DataContext, which must expose these properties.
     /// </summary>
-    private Control BuildOrderSummary()
+    private Control BuildFinishedOrderItem()
     {
         var root = new StackPanel
         {

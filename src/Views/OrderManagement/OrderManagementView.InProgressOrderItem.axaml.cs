@@ -13,7 +13,7 @@ public partial class OrderManagementView : UserControl
     /// All bindings are relative paths resolved against the row's inherited DataContext, which must
     /// expose the seven properties bound below.
     /// </summary>
-    private Control BuildOrderSummaryRow()
+    private Control BuildInProgressOrderItem()
     {
         // The star column takes whatever width remains, while the auto column sizes to the
         // fixed-width status area.

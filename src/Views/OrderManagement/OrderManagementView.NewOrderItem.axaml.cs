@@ -9,7 +9,7 @@ namespace welretec.Views.OrderManagement;
 
 public partial class OrderManagementView : UserControl
 {
-    private Control BuildOrderSummaryHeader()
+    private Control BuildNewOrderItem()
     {
         Grid grid = new Grid();
         ColumnDefinitions columnDefinitions = new ColumnDefinitions();

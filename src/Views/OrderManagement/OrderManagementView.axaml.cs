@@ -35,10 +35,10 @@ namespace welretec.Views.OrderManagement
             InitializeComponent();
 
             // The list, discount-line and calendar templates are built in code, each in its partial file.
-            NewOrdersList.ItemTemplate = new FuncDataTemplate<Order>((_, _) => BuildOrderSummaryHeader());
-            InProgressList.ItemTemplate = new FuncDataTemplate<Order>((_, _) => BuildOrderSummaryRow());
-            FinishedListBox.ItemTemplate = new FuncDataTemplate<Order>((_, _) => BuildOrderSummary());
-            DiscountLinesControl.ItemTemplate = new FuncDataTemplate<DiscountLine>((_, _) => BuildSummaryRow());
+            NewOrdersList.ItemTemplate = new FuncDataTemplate<Order>((_, _) => BuildNewOrderItem());
+            InProgressList.ItemTemplate = new FuncDataTemplate<Order>((_, _) => BuildInProgressOrderItem());
+            FinishedListBox.ItemTemplate = new FuncDataTemplate<Order>((_, _) => BuildFinishedOrderItem());
+            DiscountLinesControl.ItemTemplate = new FuncDataTemplate<DiscountLine>((_, _) => BuildDiscountLineRow());
             CalendarDaysControl.ItemsPanel = new FuncTemplate<Panel?>(BuildSevenColumnPanel);
             CalendarDaysControl.ItemTemplate = new FuncDataTemplate<CalendarDay>((_, _) => BuildCalendarDay());
 
